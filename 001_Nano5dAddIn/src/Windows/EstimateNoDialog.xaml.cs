@@ -1,0 +1,23 @@
+using System.Windows;
+
+namespace Nano5dAddin.Windows
+{
+	public partial class EstimateNoDialog: Window
+	{
+		public EstimateNoDialog()
+		{
+			InitializeComponent();
+			// Binding targets the window itself, so EstimateNo is read and written through the
+			// XAML bindings.
+			DataContext = this;
+		}
+
+		public string EstimateNo { get; set; }
+
+		private void OnButtonOkClick(object sender, RoutedEventArgs e)
+		{
+			DialogResult = true;
+			Close();
+		}
+	}
+}

@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using Gektor.Common;
+using Gektor.Common.Interfaces;
+using Gektor.Common5d.Extensions;
+using Gektor.Common5d.Interfaces;
+using Gektor.Common5d.MetaData;
+using Gektor.Common5d.Norms;
+using Gektor.Common5d.Settings;
+using Gektor.Common5d.DocumentsInterop;
+using mdsUnitsLib;
+using FenroNia.Specifications;
+using Serilog;
+
+using CommonCadInterop = Gektor.Common5d.DocumentsInterop.CadInterop;
+
+namespace FenroNia.Norms;
+
+public partial class NormsCollector
+{
+    public static IEnumerable<object> GetNormsFromAutocadModel(List<string> selecteObjectHandles, dynamic doc)
+    {
+        foreach (var objHandle in selecteObjectHandles)
+            if (CommonCadInterop.TryGetObjectByHandle(doc, objHandle, out object dynObject))
+                yield return dynObject;
+    }
+}
