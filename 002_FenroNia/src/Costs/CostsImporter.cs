@@ -37,7 +37,7 @@ namespace FenroNia.Costs
 
         // Clean mode strips indicators from every object listed in the drawing and deletes the
         // list itself before anything is placed, so the dictionary is recreated just below.
-        if (updateMode == CostsUpdateMode.clean)
+        if (updateMode == CostsUpdateMode.Clean)
           DeleteAllCostsInternal(doc, progressIndicator);
 
         if (!CommonDictionaryInterop.TryGetOrCreateDocumentDictionary(doc, COSTS_DICTIONARY_NAME, out var estimateDict))
@@ -70,7 +70,7 @@ namespace FenroNia.Costs
 
               var costsElement = GetOrCreateCostsElement(element);
 
-              if (updateMode == CostsUpdateMode.union)
+              if (updateMode == CostsUpdateMode.Union)
               {
                 // Объединяем
                 var currentCosts = GetConstructionFromElement(costsElement);
@@ -99,7 +99,7 @@ namespace FenroNia.Costs
             {
               // Нет новых сметных показателей для объекта
 
-              if (updateMode != CostsUpdateMode.union && GetCostsElement(element) is not null)
+              if (updateMode != CostsUpdateMode.Union && GetCostsElement(element) is not null)
               {
                 // Заносим в список навороченных на объекты сметных показателей
                 result.ElementsWithoutCosts.Add(new CostErrorInfo() { ID = construction.Id });
@@ -373,7 +373,7 @@ namespace FenroNia.Costs
           Name = costParam.Name,
           DisplayName = costParam.Comment,
           Value = costParam.Value,
-          Type = String.Equals(costParam.ValueComment, "Text", StringComparison.InvariantCultureIgnoreCase) ? CostType.text : CostType.num
+          Type = String.Equals(costParam.ValueComment, "Text", StringComparison.InvariantCultureIgnoreCase) ? CostType.Text : CostType.Number
         });
 
       return new Construction()

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Gektor.Common;
 using Gektor.Common5d.Norms;
-using Gektor.Common5d.Rates.Loader;
-using Oda5dPlatformLoader;
 using OdaX;
-using OdaX.DocumentInterop;
 using Serilog;
 
 namespace FenroNia.Norms;
@@ -36,7 +33,7 @@ public partial class NormsCollector
                 // Objects added to the estimate in this session are skipped, as are objects never
                 // recorded in the norms cache.
                 if (newCash.Contains(handle) || !normsCash.Contains(handle)) continue;
-                if (!CommonCadInterop.TryGetObjectByHandle(doc, handle, out object entity)) continue;
+                if (!CommonCadInterop.TryGetObjectByHandle(doc, handle, out dynamic entity)) continue;
                 if (!CommonCadInterop.TryGetElement(entity, out object element))
                 {
                     // An object that is not an estimate element is still processed when it is a

@@ -7,7 +7,7 @@ using OdaX;
 
 namespace FenroNia.Norms;
 
-public class NormsCollector
+public partial class NormsCollector
 {
     /// <summary>
     /// Собирает новые элементы сметных нормативов 5D на чертеже — при события добавления новых объектов
@@ -35,10 +35,10 @@ public class NormsCollector
                 // Handles already in the new-items cache are skipped, so a repeated add event does
                 // not re-key or re-save their items.
                 if (normNewCash.Contains(handle)) continue;
-                if (!CommonCadInterop.TryGetObjectByHandle(doc, handle, out var ent)) continue;
+                if (!CommonCadInterop.TryGetObjectByHandle(doc, handle, out dynamic ent)) continue;
                 // Only objects that carry element data, or are block references, go on to have
                 // their estimate items read.
-                if (!CommonCadInterop.TryGetElement(ent, out _) && !(ent is AcadBlockReference)) continue;
+                if (!CommonCadInterop.TryGetElement(ent, out dynamic _) && !(ent is AcadBlockReference)) continue;
 
                 List<Element> elements = NormsSelector.GetAllNormsElementsFromEntityDictionary(ent);
                 if (elements.Any())

@@ -73,7 +73,7 @@ namespace FenroNia.Norms
         {
             try
             {
-                IEnumerable<object> entities = FenroNia.Norms.NormsCollector.GetEntitiesFromHandles(doc, selecteObjectHandles);
+                IEnumerable<object> entities = FenroNia.Norms.NormsCollector.GetNormsFromAutocadModel(selecteObjectHandles, doc);
                 // The progress range comes from the handle count, not from how many entities the
                 // handles resolve to.
                 Document document = FenroNia.Norms.NormsCollector.RetrieveElements(doc, entities, selecteObjectHandles.Count, progressIndicator);

@@ -1,17 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Interop;
-using Valbevel.Common;
-using Valbevel.Common5d;
-using Valbevel.Common5d.Norms;
-using mdsNrdCommonLib;
+using Gektor.Common;
+using Gektor.Common5d;
+using Gektor.Common5d.Norms;
 using mdsUnitsLib;
 using OdaX;
-using OdaXLib;
 using Serilog;
-using Element = Valbevel.Common5d.Norms.Element;
-using Parameter = Valbevel.Common5d.Norms.Parameter;
+using Element = Gektor.Common5d.Norms.Element;
+using Parameter = Gektor.Common5d.Norms.Parameter;
 
 namespace FenroNia.Norms
 {

@@ -1,14 +1,10 @@
 using mdsUnitsLib;
-using FenroNia.UomMdsUtils;
 using OdaX;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Valbevel.Common5d.Norms;
-using Valbevel.Common5d.Unificator;
-using Valbevel.Common5d.Units;
-using FenroNia.Units;
-using Element = Valbevel.Common5d.Norms.Element;
+using Gektor.Common5d.Norms;
+using Element = Gektor.Common5d.Norms.Element;
 
 namespace FenroNia.Norms
 {

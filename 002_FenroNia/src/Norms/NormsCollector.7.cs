@@ -7,6 +7,7 @@ using Gektor.Common5d;
 using Gektor.Common5d.Norms;
 using mdsUnitsLib;
 using Serilog;
+using Element = Gektor.Common5d.Norms.Element;
 
 namespace FenroNia.Norms
 {
@@ -58,7 +59,7 @@ namespace FenroNia.Norms
         {
           "SYS_DB_UID",
           "SYS_MODEL_UID",
-          "GektorIfcGuid",
+          Constants.VALBEVEL_IFC_ID,
         };
 
         // Category, type and level parameters fall through to the checks below, so they are also

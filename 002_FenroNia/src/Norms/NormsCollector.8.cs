@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
 using Gektor.Common5d.Norms;
-using FenroNia.Types;
 using OdaX;
 using Serilog;
 

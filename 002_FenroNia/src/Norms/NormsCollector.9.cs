@@ -1,17 +1,12 @@
 using System.Collections.Generic;
 using Gektor.Common;
 using Gektor.Common.Interfaces;
-using Gektor.Common5d.Extensions;
-using Gektor.Common5d.Interfaces;
-using Gektor.Common5d.MetaData;
 using Gektor.Common5d.Norms;
-using Gektor.Common5d.Settings;
-using Gektor.Common5d.DocumentsInterop;
 using mdsUnitsLib;
 using FenroNia.Specifications;
 using Serilog;
 
-using CommonCadInterop = Gektor.Common5d.DocumentsInterop.CadInterop;
+using CommonCadInterop = FenroNia.CommonCadInterop;
 
 namespace FenroNia.Norms;
 

@@ -4,17 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
-using Valbevel.Common;
-using Valbevel.Common.Interfaces;
-using Valbevel.Common5d;
-using Valbevel.Common5d.Norms;
-using Valbevel.Misc.Enums;
+using Gektor.Common;
+using Gektor.Common.Interfaces;
+using Gektor.Common5d;
+using Gektor.Common5d.Norms;
 using FenroNia.NanoVersionUtils;
 using OdaX;
 using Serilog;
-using static Valbevel.Common5d.GeometryUtils;
-using static Valbevel.Common5d.ParameterInfo;
-using Document = Valbevel.Common5d.Norms.Document;
+using Document = Gektor.Common5d.Norms.Document;
 
 namespace FenroNia.Norms
 {
@@ -148,9 +145,9 @@ namespace FenroNia.Norms
                 {
                     // Handles that do not resolve, or that are neither CAD elements nor block
                     // references, are skipped silently.
-                    if (CommonCadInterop.TryGetObjectByHandle(doc, handle, out var entity))
+                    if (CommonCadInterop.TryGetObjectByHandle(doc, handle, out dynamic entity))
                     {
-                        if (CommonCadInterop.TryGetElement(entity, out var cadElement) || entity is OdaX.AcadBlockReference)
+                        if (CommonCadInterop.TryGetElement(entity, out dynamic cadElement) || entity is OdaX.AcadBlockReference)
                         {
                             // Existing norms data stored on the entity is reused so the ignore
                             // flag is added to it rather than replacing it. Only when none exists
@@ -166,7 +163,7 @@ namespace FenroNia.Norms
 
                                 if (entity is OdaX.AcadBlockReference bref)
                                 {
-                                    NormsLoader.SaveNormsToBlockReference(normsElement, bref);
+                                    NormsLoader.SaveNormsToBlockReference(normsElement, bref, Array.Empty<string>());
                                 }
                                 else
                                 {

@@ -188,7 +188,7 @@ namespace FenroNia.Norms
                 {
                     if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out dynamic acadObject))
                     {
-                        if (CommonDictionaryInterop.TryGetOrCreateObjectDictionary(acadObject, out AcadDictionary dict) &&
+                        if (CommonDictionaryInterop.TryGetOrCreateObjectDictionary((AcadObject)acadObject, out AcadDictionary dict) &&
                             CommonDictionaryInterop.TryGetOrCreateXRecord(dict, "5d_Classify", out AcadXRecord xRecord))
                         {
                             // A null from SetXRecordData is compared to true and counts as false.

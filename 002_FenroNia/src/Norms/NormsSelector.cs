@@ -1,11 +1,6 @@
 using Gektor.Common;
 using Gektor.Common5d.Norms;
 
-using Interop;
-
-using MdsUnits.Units;
-
-using Nano.Interop;
 using OdaX;
 
 using Serilog;
@@ -15,7 +10,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using OdaX.Utility;
 
 using ElementId = System.String;
 using Gektor.Common.Interfaces;
@@ -90,7 +84,7 @@ namespace FenroNia.Norms
                 var handles = CommonDictionaryInterop.GetHandlesFromDict(ZeroDictionary, "5dNormsCash");
                 var model = ((AcadDatabase)doc).ModelSpace;
 
-                foreach (var entity in model)
+                foreach (AcadEntity entity in model)
                 {
                     string hndl = entity.Handle;
                     if (!handles.Contains(hndl))
@@ -194,7 +188,7 @@ namespace FenroNia.Norms
                     {
                         // Elements are rebuilt from the object's current parameters, not from norm
                         // records stored in its dictionary.
-                        if (CommonCadInterop.TryGetElement(addedObj, out var addedElement))
+                        if (CommonCadInterop.TryGetElement(addedObj, out dynamic addedElement))
                         {
                             yield return NormsCollector.CreateNormsElement(addedElement, hndl);
                         }
@@ -215,7 +209,7 @@ namespace FenroNia.Norms
                     // The rest are skipped.
                     if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var delObj))
                     {
-                        if (CommonCadInterop.TryGetElement(delObj, out var delElement))
+                        if (CommonCadInterop.TryGetElement(delObj, out dynamic delElement))
                         {
                             yield return NormsCollector.CreateNormsElement(delElement, hndl);
                         }
@@ -305,7 +299,7 @@ namespace FenroNia.Norms
                 if (progressIndicator != null)
                     progressIndicator.MaxValue = model.Count;
 
-                foreach (var entity in model)
+                foreach (AcadEntity entity in model)
                 {
                     // Only entities that resolve to an element, or block references, are
                     // summarised. Every other model-space entity is skipped without a result row.
@@ -376,7 +370,7 @@ namespace FenroNia.Norms
 
         internal static string GetClassifierParameterValue(dynamic doc, ElementId hndl)
         {
-            if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var ent))
+            if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out dynamic ent))
             {
                 return GetClassifierParameterValue(ent);
             }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 
-using Valbevel.Common5d.Norms;
+using Gektor.Common5d.Norms;
 
 using FenroNia.Common;
 

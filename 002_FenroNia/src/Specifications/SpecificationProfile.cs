@@ -7,17 +7,8 @@ using System.Runtime.InteropServices;
 using System.Xml;
 using System.IO;
 using System.Diagnostics.CodeAnalysis;
-using Valmebex5D.MainView;
-using Valmebex5D.Data;
-using Valmebex5D.Data.Profiles;
-using Valmebex5D.Data.Views;
-using Gektor.Common5d.Data.Json.Profiles;
-using Gektor.Common.Common.Json;
-using Valmebex5D.Services;
 using System.Linq;
 using Gektor.Common.Utils;
-using Valmebex5D.Data.Views.Filters;
-using Gektor.Common5d.Data.Json.Concrat;
 using Serilog;
 
 namespace FenroNia.Specifications
@@ -96,8 +87,8 @@ namespace FenroNia.Specifications
         public static List<SpecificationInfo> GetAllSpecificationProfiles(object doc)
         {
             var specProfiles = new List<SpecificationInfo>();
-            string productName = FenroNia.WelterenVersionUtils.ProductUtils.GetProductName();
-            string mainSpecDir = FenroNia.WelterenVersionUtils.ProductUtils.GetProductMainSpecificationsDirectory(doc, productName);
+            string productName = FenroNia.NanoVersionUtils.ProductUtils.GetProductName();
+            string mainSpecDir = FenroNia.NanoVersionUtils.ProductUtils.GetProductMainSpecificationsDirectory(doc, productName);
             if (!string.IsNullOrEmpty(mainSpecDir))
             {
                 string[] specFiles = Directory.GetFiles(mainSpecDir, "*.xml");
@@ -112,7 +103,7 @@ namespace FenroNia.Specifications
                 // The user directory is only scanned when the main specifications directory is
                 // known. If the main directory is empty, the result is an empty list even when
                 // user profiles exist.
-                string userSpecDir = FenroNia.WelterenVersionUtils.ProductUtils.GetProductUserSpecificationsDirectory(doc, productName);
+                string userSpecDir = FenroNia.NanoVersionUtils.ProductUtils.GetProductUserSpecificationsDirectory(doc, productName);
                 if (Directory.Exists(userSpecDir))
                 {
                     string[] userSpecFiles = Directory.GetFiles(userSpecDir, "*.xml");
@@ -432,10 +423,10 @@ namespace FenroNia.Specifications
             {
                 // The user export profiles directory is checked first, so a user export profile
                 // overrides the built-in one with the same name.
-                var profilePath = Path.Combine(FenroNia.WelterenVersionUtils.ProductUtils.GetProductUserExportProfilesDirectory(doc, productName), profileName + ".xml");
+                var profilePath = Path.Combine(FenroNia.NanoVersionUtils.ProductUtils.GetProductUserExportProfilesDirectory(doc, productName), profileName + ".xml");
                 if (!File.Exists(profilePath))
                 {
-                    profilePath = Path.Combine(FenroNia.WelterenVersionUtils.ProductUtils.GetProductMainExportProfilesDirectory(doc, productName), profileName + ".xml");
+                    profilePath = Path.Combine(FenroNia.NanoVersionUtils.ProductUtils.GetProductMainExportProfilesDirectory(doc, productName), profileName + ".xml");
                 }
                 // An empty string, not null, signals "not found" when no exception occurred.
                 return File.Exists(profilePath) ? profilePath : string.Empty;

@@ -8,7 +8,6 @@ namespace mdsUnitsLib
     [ComImport]
     [Guid("8A6EB6C1-813B-4B17-941C-2B05D5D1C499")]
     [DefaultMember("Item")]
-    [TypeIdentifier]
     public interface IParameters : IEnumerable
     {
         /// <summary>
@@ -40,5 +39,50 @@ namespace mdsUnitsLib
         [MethodImpl(MethodImplOptions.InternalCall)]
         [DispId(4)]
         void DeleteAll();
+    }
+
+    [ComImport]
+    [Guid("A1541473-EA8B-40CA-9489-0D9BF9E7FD7E")]
+    public interface parameter
+    {
+        string Name { get; }
+
+        string Value { get; }
+
+        string Comment { get; }
+
+        string ValueComment { get; }
+    }
+
+    /// <summary>
+    /// A model element: its parameters and its named sub-elements.
+    /// </summary>
+    [ComImport]
+    [Guid("D4B618B3-1184-4A4B-A4EB-164619B816FA")]
+    public interface Element
+    {
+        string Name { get; }
+
+        int ElementId { get; }
+
+        IParameters Parameters { get; }
+
+        IElements SubElements { get; }
+
+        Element AddChild(string Name);
+    }
+
+    /// <summary>
+    /// Sub-elements by name; Item and Remove throw for a missing name.
+    /// </summary>
+    [ComImport]
+    [Guid("D77E0C99-A3C2-4F8D-9328-B7F75962ACAA")]
+    public interface IElements : IEnumerable
+    {
+        int Count { get; }
+
+        Element Item(object Index);
+
+        void Remove(object Index);
     }
 }

@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Xml.Serialization;
+using Serilog;
+
+namespace Gektor.Common5d
+{
+    /// <summary>
+    /// The add-in's settings, kept in a small XML file in the user's application data. A missing
+    /// or unreadable file gives the defaults.
+    /// </summary>
+    public static class SettingsInterop
+    {
+        public const string DEFAULT_CLASSIFICATION_PARAMETER_NAME = "Набор норм";
+
+        public static string SettingsFilePath => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Gektor", "5D Смета", "settings.xml");
+
+        public static string GetClassificationParameterName()
+        {
+            return Load().ClassificationParameterName;
+        }
+
+        private static Settings Load()
+        {
+            try
+            {
+                if (File.Exists(SettingsFilePath))
+                {
+                    using (var stream = File.OpenRead(SettingsFilePath))
+                    {
+                        return (Settings)new XmlSerializer(typeof(Settings)).Deserialize(stream);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Ошибка чтения настроек");
+            }
+
+            return new Settings();
+        }
+
+        [Serializable]
+        public class Settings
+        {
+            public string ClassificationParameterName { get; set; } = DEFAULT_CLASSIFICATION_PARAMETER_NAME;
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using System.Xml.Serialization;
+using Gektor.Common5d.Costs;
+using Serilog;
+
+namespace Gektor.Common5d
+{
+    /// <summary>
+    /// Reads and writes the files exchanged with the estimating program: plain XmlSerializer
+    /// documents of the types they carry.
+    /// </summary>
+    public static class Xml5dInterop
+    {
+        /// <summary>
+        /// The costs file: a "Constructions" root; null when the file can't be read as one.
+        /// </summary>
+        public static Constructions LoadCosts(string path)
+        {
+            return Load<Constructions>(path);
+        }
+
+        private static T Load<T>(string path) where T : class
+        {
+            try
+            {
+                using (var stream = File.OpenRead(path))
+                {
+                    return new XmlSerializer(typeof(T)).Deserialize(stream) as T;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Ошибка чтения файла {Path}", path);
+                return null;
+            }
+        }
+    }
+}
