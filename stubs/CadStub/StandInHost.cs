@@ -15,6 +15,11 @@ namespace CadStub
 
         private static string PlatformKey(string version) => $@"{ProductUtils.NANOCAD_NAME} x64\{version}";
 
+        /// <summary>
+        /// The drawing the host has open in front.
+        /// </summary>
+        public static Drawing ActiveDrawing { get; set; }
+
         [DllImport("mstudioData.dll", CharSet = CharSet.Unicode)]
         private static extern void SetMainAppKey(string key);
 
