@@ -1,4 +1,4 @@
-using Valbevel.Common.Logging;
+using Gektor.Common.Logging;
 using FenroNia.Norms;
 using FenroNia.NanoVersionUtils;
 using Serilog;

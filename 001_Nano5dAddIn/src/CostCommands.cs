@@ -1,9 +1,9 @@
 using System.Windows;
 using System;
-using Valbevel.Common.Interfaces;
+using Gektor.Common.Interfaces;
 using System.Collections.Generic;
-using Valbevel.Common5d.Costs.ErrorHandling;
-using Valbevel.Common5d.Costs;
+using Gektor.Common5d.Costs.ErrorHandling;
+using Gektor.Common5d.Costs;
 using System.Linq;
 using System.Globalization;
 using Microsoft.Win32;
@@ -33,7 +33,7 @@ namespace Nano5dAddIn
 			if (result != true)
 				return;
 
-			var constructions = Valbevel.Common5d.Xml5dInterop.LoadCosts(openFileDialog.FileName);
+			var constructions = Gektor.Common5d.Xml5dInterop.LoadCosts(openFileDialog.FileName);
 
 			// Null from LoadCosts means the file could not be read.
 			if (constructions == null)
@@ -51,7 +51,7 @@ namespace Nano5dAddIn
 			if (updateMode == null)
 				return;
 
-			var pbWin = new Valbevel.CommonUI.Progress.ProgressDialog
+			var pbWin = new Gektor.CommonUI.Progress.ProgressDialog
 			{
 				Title = Constants.ProductName,
 				CurrentProcess = "Чтение файла сметных показателей"
@@ -166,7 +166,7 @@ namespace Nano5dAddIn
 
 			var selectedObjectHandles = SelectionUtils.GetCurrentSelectionHandles();
 
-			var pbWin = new Valbevel.CommonUI.Progress.ProgressDialog
+			var pbWin = new Gektor.CommonUI.Progress.ProgressDialog
 			{
 				Title = Constants.ProductName,
 				CurrentProcess = "Удаление сметных показателей"
@@ -238,7 +238,7 @@ namespace Nano5dAddIn
 
 			var selectedObjectHandles = SelectionUtils.GetCurrentSelectionHandles();
 
-			var pbWin = new Valbevel.CommonUI.Progress.ProgressDialog
+			var pbWin = new Gektor.CommonUI.Progress.ProgressDialog
 			{
 				Title = Constants.ProductName,
 				CurrentProcess = "Получение сметных показателей из модели..."

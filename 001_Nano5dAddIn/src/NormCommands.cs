@@ -1,5 +1,6 @@
-using Valbevel.Common;
-using Valbevel.Common.Utils;
+using Gektor.Common;
+using Gektor.Common.Utils;
+using Gektor.Common5d;
 using HostMgd.ApplicationServices;
 using Microsoft.Win32;
 using Nano5dAddIn.Help;
@@ -557,7 +558,7 @@ namespace Nano5dAddIn
 
             try
             {
-                var progressDialog = new Valbevel.CommonUI.Progress.ProgressDialog { Title = Constants.ProductName, 
+                var progressDialog = new Gektor.CommonUI.Progress.ProgressDialog { Title = Constants.ProductName, 
                     CurrentProcess = "Получение элементов" };
                 var cadDoc = Application.DocumentManager.MdiActiveDocument.AcadDocument;
                 Data5dCollection data5dCollection = null;
@@ -641,7 +642,78 @@ namespace Nano5dAddIn
         [Teigha.Runtime.CommandMethod("5D_SELECTION_CLEAR", Teigha.Runtime.CommandFlags.UsePickSet | Teigha.Runtime.CommandFlags.Redraw)]
         public void NormsSelectionClearCommand()
         {
+            if (!CheckValidProduct())
+            {
+                return;
+            }
 
+            Application.DocumentManager.MdiActiveDocument.Editor.SetImpliedSelection(new Teigha.DatabaseServices.ObjectId[0]);
+        }
+
+        /// <summary>
+        /// Режим назначения норм: выделить элементы, переданные в модуль назначения
+        /// </summary>
+        [Teigha.Runtime.CommandMethod("5D_VIEW_MODE_SELECTION_RESET", Teigha.Runtime.CommandFlags.Redraw)]
+        public void ViewModeSelectionResetCommand()
+        {
+            SelectionUtils.SelectEntitiesByHandles(App.SelectedIdsModuleSetNorms);
+        }
+
+        /// <summary>
+        /// Режим назначения норм: загрузить нормы, сохранённые модулем назначения
+        /// </summary>
+        [Teigha.Runtime.CommandMethod("5D_VIEW_MODE_SAVE_ELEMENTS")]
+        public void ViewModeSaveElementsCommand()
+        {
+            if (!NormsSetter.SaveViewModeNorms())
+            {
+                MessageBox.Show("Не удалось загрузить сметные нормы!", Constants.ProductName, MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
+        }
+
+        /// <summary>
+        /// Выход из режима назначения норм
+        /// </summary>
+        [Teigha.Runtime.CommandMethod("5D_VIEW_MODE_EXIT")]
+        public void ViewModeExitCommand()
+        {
+            NormsSetter.ExitViewMode();
+        }
+
+        /// <summary>
+        /// Назначение набора норм выделенным элементам
+        /// </summary>
+        [Teigha.Runtime.CommandMethod("5D_NORMS_CLASSIFICATION", Teigha.Runtime.CommandFlags.UsePickSet)]
+        public void NormsClassificationCommand()
+        {
+            if (App.IsRunProcModuleSetNorms() || !CheckValidProduct())
+            {
+                return;
+            }
+
+            try
+            {
+                var handles = SelectionUtils.GetCurrentSelectionHandles();
+                if (!handles.Any())
+                {
+                    MessageBox.Show("Для назначения набора норм необходимо выбрать элементы",
+                        Constants.ProductName, MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+
+                var model = new ClassificationWindowViewModel(handles, SettingsInterop.GetClassifierFilePath());
+                var res = Application.ShowModalWindow(Application.MainWindow.Handle, model.View, false);
+                SettingsInterop.SetClassifierFilePath(model.Classificator);
+                if (res == true)
+                {
+                    NormsLoader.SaveClassifierParameter(Application.DocumentManager.MdiActiveDocument.AcadDocument, handles,
+                        SettingsInterop.GetClassificationParameterName(), model.SelectedItem.Model.Id);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Произошла ошибка " + ex.Message, Constants.ProductName, MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
         }
 
         /// <summary>
@@ -820,7 +892,7 @@ namespace Nano5dAddIn
             /// <summary>
             /// Фабричный метод создает коллекцию если есть элементы с 5д-нормами.
             /// </summary>
-            public static Data5dCollection CreateCollection(object cadDoc, Valbevel.Common.Interfaces.IProgressIndicator progressIndicator)
+            public static Data5dCollection CreateCollection(object cadDoc, Gektor.Common.Interfaces.IProgressIndicator progressIndicator)
             {
                 try
                 {

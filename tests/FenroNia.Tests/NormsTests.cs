@@ -1,8 +1,11 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using CadStub;
 using FenroNia.Norms;
 using FenroNia.Specifications;
+using Gektor.Common5d;
 using Gektor.Common5d.Norms;
 using Xunit;
 using Element = Gektor.Common5d.Norms.Element;
@@ -102,6 +105,25 @@ namespace FenroNia.Tests
             drawing.Model.AddEntity(StandIn.Wall());
 
             Assert.Null(NormsCollector.CollectNorms(drawing));
+        }
+
+        [Fact]
+        public void DocumentFile_BringsTheModulesNormsIntoTheDrawing()
+        {
+            var drawing = StandIn.NewDrawing();
+            var a = drawing.Model.AddEntity(StandIn.Wall());
+            var path = Path.Combine(StandIn.Root, "exchange.xml");
+            Assert.True(Xml5dInterop.SaveDocument(path, NormsCollector.CollectNorms(drawing, new List<string> { a.Handle }, "3")));
+            // The module writes the norms it assigns into the elements of the file.
+            var xml = XDocument.Load(path);
+            xml.Descendants("Element").Single().Element("Norms").Add(new XElement("Norm", new XElement("Code", "N-7"), new XElement("Name", "Кладка")));
+            xml.Save(path);
+
+            Assert.True(NormsLoader.LoadNorms(drawing, Xml5dInterop.LoadDocument(path)));
+
+            Assert.Equal(new[] { a.Handle }, NormsSelector.GetEntitiesWithNorms(drawing));
+            Assert.NotNull(Sub(a, "Сметные нормы").SubElements.Item("N-7 Кладка"));
+            Assert.Equal(new[] { "3" }, NormsSelector.GetEstimateNos(drawing));
         }
 
         [Fact]

@@ -1,8 +1,8 @@
-using Valbevel.CommonUI.Mvvm;
+using Gektor.CommonUI.Mvvm;
 using Nano5dAddIn.Enums;
 using Nano5dAddIn.Views;
 using FenroNia.Norms;
-using NormCommands;
+using static Nano5dAddIn.NormCommands;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

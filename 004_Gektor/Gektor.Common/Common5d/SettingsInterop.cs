@@ -21,6 +21,32 @@ namespace Gektor.Common5d
             return Load().ClassificationParameterName;
         }
 
+        /// <summary>
+        /// The norm sets file last chosen in the classification window.
+        /// </summary>
+        public static string GetClassifierFilePath()
+        {
+            return Load().ClassifierFilePath;
+        }
+
+        public static void SetClassifierFilePath(string path)
+        {
+            var settings = Load();
+            settings.ClassifierFilePath = path;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(SettingsFilePath));
+                using (var stream = File.Create(SettingsFilePath))
+                {
+                    new XmlSerializer(typeof(Settings)).Serialize(stream, settings);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Ошибка сохранения настроек");
+            }
+        }
+
         private static Settings Load()
         {
             try
@@ -45,6 +71,8 @@ namespace Gektor.Common5d
         public class Settings
         {
             public string ClassificationParameterName { get; set; } = DEFAULT_CLASSIFICATION_PARAMETER_NAME;
+
+            public string ClassifierFilePath { get; set; }
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Xml.Serialization;
 using Gektor.Common5d.Costs;
+using Gektor.Common5d.Norms;
 using Serilog;
 
 namespace Gektor.Common5d
@@ -18,6 +19,34 @@ namespace Gektor.Common5d
         public static Constructions LoadCosts(string path)
         {
             return Load<Constructions>(path);
+        }
+
+        /// <summary>
+        /// The 5D document: a "Document" root; null when the file can't be read as one.
+        /// </summary>
+        public static Document LoadDocument(string path)
+        {
+            return Load<Document>(path);
+        }
+
+        /// <summary>
+        /// Writes the 5D document; false when the file can't be written.
+        /// </summary>
+        public static bool SaveDocument(string path, Document document)
+        {
+            try
+            {
+                using (var stream = File.Create(path))
+                {
+                    new XmlSerializer(typeof(Document)).Serialize(stream, document);
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Ошибка записи файла {Path}", path);
+                return false;
+            }
         }
 
         private static T Load<T>(string path) where T : class

@@ -14,7 +14,7 @@ namespace Gektor.Common.Interfaces
         bool IsCancelled { get; }
 
         /// <summary>
-        /// Advances one step.
+        /// Advances one step; throws OperationCanceledException when cancelled.
         /// </summary>
         void UpdateProgress();
 
@@ -24,7 +24,7 @@ namespace Gektor.Common.Interfaces
         void UpdateProgress(string currentProcess);
 
         /// <summary>
-        /// Shows the current value again without advancing.
+        /// Advances one step without throwing when cancelled; the caller checks IsCancelled.
         /// </summary>
         void UpdateCurrentValue();
 

@@ -1,0 +1,12 @@
+namespace Nano5dAddIn.Views
+{
+    using System.Windows;
+
+    public partial class ClassificationWindow : Window
+    {
+        public ClassificationWindow()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

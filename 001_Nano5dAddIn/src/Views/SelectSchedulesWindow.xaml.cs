@@ -1,0 +1,12 @@
+namespace Nano5dAddIn.Views
+{
+    using System.Windows;
+
+    public partial class SelectSchedulesWindow : Window
+    {
+        public SelectSchedulesWindow()
+        {
+            this.InitializeComponent();
+        }
+    }
+}
