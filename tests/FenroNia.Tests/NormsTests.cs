@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using CadStub;
+using FenroNia.NanoVersionUtils;
 using FenroNia.Norms;
 using FenroNia.Specifications;
 using Gektor.Common5d;
@@ -124,6 +125,22 @@ namespace FenroNia.Tests
             Assert.Equal(new[] { a.Handle }, NormsSelector.GetEntitiesWithNorms(drawing));
             Assert.NotNull(Sub(a, "Сметные нормы").SubElements.Item("N-7 Кладка"));
             Assert.Equal(new[] { "3" }, NormsSelector.GetEstimateNos(drawing));
+        }
+
+        [Fact]
+        public void GetProductName_DropsTheKeysPrefix()
+        {
+            try
+            {
+                StandInHost.SetProductKey("msPiping");
+                Assert.Equal("Piping", ProductUtils.GetProductName());
+                StandInHost.SetProductKey(null);
+                Assert.Null(ProductUtils.GetProductName());
+            }
+            finally
+            {
+                StandInHost.SetProductKey("MS" + ProductUtils.BIM_STRUCTURE_PRODUCT_NAME);
+            }
         }
 
         [Fact]
