@@ -83,9 +83,7 @@ namespace CadStub
 
         public parameter Item(object index)
         {
-            if (index is string name)
-                return Find(name) ?? throw new ArgumentException("No parameter " + name);
-            return _parameters[Convert.ToInt32(index)];
+            return Find((string)index) ?? throw new ArgumentException("No parameter " + index);
         }
 
         public void SetParameter(string Name, string Value, object Comment = null, object ValueComment = null)
@@ -122,9 +120,7 @@ namespace CadStub
 
         public Element Item(object index)
         {
-            if (index is string name)
-                return Find(name) ?? throw new ArgumentException("No sub-element " + name);
-            return _elements[Convert.ToInt32(index)];
+            return Find((string)index) ?? throw new ArgumentException("No sub-element " + index);
         }
 
         public void Remove(object index)

@@ -144,11 +144,6 @@ namespace CadStub
 
         public AcadXRecord AddXRecord(string keyword)
         {
-            var existing = _entries.FirstOrDefault(e => string.Equals(e.Key, keyword, StringComparison.OrdinalIgnoreCase)).Value;
-            if (existing is XRecord xrecord)
-                return xrecord;
-            if (existing != null)
-                throw new ArgumentException("The entry " + keyword + " is not an XRecord");
             return Add(new XRecord(Drawing, keyword));
         }
 
@@ -180,8 +175,6 @@ namespace CadStub
             _root = new DrawingDictionary(drawing, string.Empty);
         }
 
-        public int Count => _root.Count;
-
         public AcadObject Item(object index)
         {
             return _root.Item(index);
@@ -189,14 +182,7 @@ namespace CadStub
 
         public AcadDictionary Add(string name)
         {
-            try
-            {
-                return (AcadDictionary)_root.Item(name);
-            }
-            catch (ArgumentException)
-            {
-                return _root.Add(new DrawingDictionary(_root.Drawing, name));
-            }
+            return _root.Add(new DrawingDictionary(_root.Drawing, name));
         }
     }
 
@@ -275,8 +261,6 @@ namespace CadStub
 
         public AcadEntity Item(object index)
         {
-            if (index is string handle)
-                return _entities.First(e => string.Equals(e.Handle, handle, StringComparison.OrdinalIgnoreCase));
             return _entities[Convert.ToInt32(index)];
         }
 
