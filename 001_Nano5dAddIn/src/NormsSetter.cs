@@ -66,7 +66,9 @@ namespace Nano5dAddIn
 
         public static void ExitViewMode()
         {
-            App.ViewModeWin?.Close();
+            // After the panel's own close the command comes when the window is already closed.
+            if (App.ViewModeWin?.IsVisible == true)
+                App.ViewModeWin.Close();
             try
             {
                 if (App.ProcModuleSetNorms?.HasExited == false)
