@@ -26,7 +26,7 @@ namespace Nano5dAddIn
         /// </summary>
         public static bool ElementsExport(string fileName, List<string> handles)
         {
-            return Export(fileName, handles) != false;
+            return Export(fileName, handles, out _) != false;
         }
 
         public static bool ElementsImport(string fileName)
@@ -43,12 +43,12 @@ namespace Nano5dAddIn
         public static bool SetNorms(List<string> handles)
         {
             var fileName = Path.Combine(Path.GetTempPath(), "5D_" + Guid.NewGuid().ToString("N") + ".xml");
-            var exported = Export(fileName, handles);
+            var exported = Export(fileName, handles, out var doc5d);
             if (exported != true)
                 return exported != false;
 
             App.Current5dXmlFilePath = fileName;
-            App.DocumentIdModuleSetNorms = Xml5dInterop.LoadDocument(fileName)?.Id ?? string.Empty;
+            App.DocumentIdModuleSetNorms = doc5d.Id ?? string.Empty;
             App.SelectedIdsModuleSetNorms = handles;
             App.ProcModuleSetNorms = Process.Start(RegistryTools.GetServerPathFromRegistry(), $"\"{fileName}\"");
             App.ViewModeWin = new ViewModeView();
@@ -88,24 +88,26 @@ namespace Nano5dAddIn
         }
 
         /// <summary>
-        /// Null when the user cancels.
+        /// Null when the user cancels; doc5d is the document written.
         /// </summary>
-        private static bool? Export(string fileName, List<string> handles)
+        private static bool? Export(string fileName, List<string> handles, out Document doc5d)
         {
+            doc5d = null;
             var estimateNoDialog = new EstimateNoDialog();
             if (Application.ShowModalWindow(Application.MainWindow.Handle, estimateNoDialog, false) != true)
                 return null;
 
             var cadDoc = Application.DocumentManager.MdiActiveDocument.AcadDocument;
-            Document doc5d = null;
+            Document collected = null;
             var progressDialog = new ProgressDialog { Title = Constants.ProductName, CurrentProcess = "Сбор элементов модели" };
             progressDialog.ContentRendered += (sender, e) =>
             {
-                doc5d = NormsCollector.CollectNorms(cadDoc, handles, estimateNoDialog.EstimateNo, progressDialog);
+                collected = NormsCollector.CollectNorms(cadDoc, handles, estimateNoDialog.EstimateNo, progressDialog);
                 progressDialog.Finish();
             };
             Application.ShowModalWindow(Application.MainWindow.Handle, progressDialog, false);
 
+            doc5d = collected;
             return doc5d != null && Xml5dInterop.SaveDocument(fileName, doc5d);
         }
 

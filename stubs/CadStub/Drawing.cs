@@ -144,12 +144,12 @@ namespace CadStub
 
         public AcadXRecord AddXRecord(string keyword)
         {
-            return Add(new XRecord(Drawing, keyword));
+            return Add(keyword, new XRecord(Drawing, keyword));
         }
 
-        internal T Add<T>(T obj) where T : DbObject
+        internal T Add<T>(string name, T obj) where T : DbObject
         {
-            var entry = new KeyValuePair<string, DbObject>((obj as XRecord)?.Name ?? (obj as DrawingDictionary)?.Name, obj);
+            var entry = new KeyValuePair<string, DbObject>(name, obj);
             _entries.Add(entry);
             obj.RemoveFromOwner = () => _entries.Remove(entry);
             return obj;
@@ -182,7 +182,7 @@ namespace CadStub
 
         public AcadDictionary Add(string name)
         {
-            return _root.Add(new DrawingDictionary(_root.Drawing, name));
+            return _root.Add(name, new DrawingDictionary(_root.Drawing, name));
         }
     }
 
