@@ -149,6 +149,11 @@ namespace Nano5dAddIn
 
 		private void OnObjectErased(object sender, Teigha.DatabaseServices.ObjectErasedEventArgs e)
 		{
+			if (!EventsSuspended)
+			{
+				if (CheckDateTime())
+					NormsCollector.UpdateRemovedElements(e.DBObject.Database.AcadDatabase, new string[] { e.DBObject.Handle.ToString() }, e.Erased);
+			}
 		}
     }
 }

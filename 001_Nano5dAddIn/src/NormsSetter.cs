@@ -47,6 +47,9 @@ namespace Nano5dAddIn
             if (exported != true)
                 return exported != false;
 
+            // A panel still open after its program closed by itself: its view mode ends first.
+            if (App.ViewModeWin != null)
+                ExitViewMode();
             App.Current5dXmlFilePath = fileName;
             App.DocumentIdModuleSetNorms = doc5d.Id ?? string.Empty;
             App.SelectedIdsModuleSetNorms = handles;

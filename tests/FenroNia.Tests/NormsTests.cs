@@ -265,6 +265,9 @@ namespace FenroNia.Tests
             Assert.Equal(new[] { a.Handle }, NormsSelector.GetChangedElements(drawing));
             Assert.Equal(a.Handle, Assert.Single(NormsSelector.GetChangedNormsElements(drawing)).Id);
             Assert.False(NormsCollector.SetUpdatedElements(drawing, new[] { a.Handle }));
+
+            Assert.True(NormsCollector.UpdateRemovedElements(drawing, new[] { copy.Handle }, true));
+            Assert.Empty(NormsSelector.GetNewlyAddedElements(drawing));
         }
 
         [Fact]

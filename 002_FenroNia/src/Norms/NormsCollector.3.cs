@@ -151,6 +151,7 @@ public partial class NormsCollector
         {
             var normsNewCache = CommonDictionaryInterop.GetHandlesFromDict(normsDict, "5dNormsNewlyAddedCash");
             var normsCache = CommonDictionaryInterop.GetHandlesFromDict(normsDict, "5dNormsCash");
+            var count = normsNewCache.Count;
 
             foreach (var handle in handles)
             {
@@ -159,6 +160,9 @@ public partial class NormsCollector
                     if (normsNewCache.Contains(handle)) normsNewCache.Remove(handle);
                 }
             }
+
+            if (normsNewCache.Count != count)
+                dirty = CommonDictionaryInterop.WriteHandlesInDict(normsDict, "5dNormsNewlyAddedCash", normsNewCache);
         }
         catch (Exception ex)
         {
