@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Xml.Serialization;
-using Serilog;
 
 namespace Gektor.Common5d
 {
@@ -33,38 +31,12 @@ namespace Gektor.Common5d
         {
             var settings = Load();
             settings.ClassifierFilePath = path;
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(SettingsFilePath));
-                using (var stream = File.Create(SettingsFilePath))
-                {
-                    new XmlSerializer(typeof(Settings)).Serialize(stream, settings);
-                }
-            }
-            catch (Exception ex)
-            {
-                Log.Error(ex, "Ошибка сохранения настроек");
-            }
+            Xml5dInterop.Save(SettingsFilePath, settings);
         }
 
         private static Settings Load()
         {
-            try
-            {
-                if (File.Exists(SettingsFilePath))
-                {
-                    using (var stream = File.OpenRead(SettingsFilePath))
-                    {
-                        return (Settings)new XmlSerializer(typeof(Settings)).Deserialize(stream);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Log.Error(ex, "Ошибка чтения настроек");
-            }
-
-            return new Settings();
+            return (File.Exists(SettingsFilePath) ? Xml5dInterop.Load<Settings>(SettingsFilePath) : null) ?? new Settings();
         }
 
         [Serializable]

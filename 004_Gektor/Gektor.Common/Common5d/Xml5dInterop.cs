@@ -34,11 +34,21 @@ namespace Gektor.Common5d
         /// </summary>
         public static bool SaveDocument(string path, Document document)
         {
+            return Save(path, document);
+        }
+
+        /// <summary>
+        /// Writes the value as an XmlSerializer document, creating the file's folder; false when the
+        /// file can't be written.
+        /// </summary>
+        internal static bool Save<T>(string path, T value)
+        {
             try
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                 using (var stream = File.Create(path))
                 {
-                    new XmlSerializer(typeof(Document)).Serialize(stream, document);
+                    new XmlSerializer(typeof(T)).Serialize(stream, value);
                 }
                 return true;
             }
@@ -49,7 +59,7 @@ namespace Gektor.Common5d
             }
         }
 
-        private static T Load<T>(string path) where T : class
+        internal static T Load<T>(string path) where T : class
         {
             try
             {
