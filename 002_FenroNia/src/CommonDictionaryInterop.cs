@@ -459,10 +459,9 @@ namespace FenroNia
 				{
 					if (val is string valStr)
 					{
-						// Splitting an empty string gives one empty element, so a record written
-						// from an empty set reads back as a set holding the empty string.
-						// Duplicates collapse into the set.
-						return valStr.Split('@').ToHashSet();
+						// Empty entries are dropped, so a record written from an empty set reads
+						// back as an empty set. Duplicates collapse into the set.
+						return valStr.Split(new[] { '@' }, StringSplitOptions.RemoveEmptyEntries).ToHashSet();
 					}
 				}
 			}

@@ -14,6 +14,12 @@
 
 typedef struct { uint8_t bytes[16]; } CLSID;
 
+typedef struct {
+    int32_t (*QueryInterface)(void *self, const void *iid, void **object);
+    uint32_t (*AddRef)(void *self);
+    uint32_t (*Release)(void *self);
+} IUnknownVtbl;
+
 static struct {
     int used;
     CLSID clsid;
@@ -46,7 +52,8 @@ int32_t RevokeActiveObject(uint32_t registration, void *reserved)
     return S_OK;
 }
 
-/* The most recently registered object of the class wins, as in the running-object table. */
+/* The most recently registered object of the class wins, as in the running-object table; the
+ * caller gets a reference of its own and releases it. */
 int32_t GetActiveObject(const CLSID *clsid, void *reserved, void **unknown)
 {
     (void)reserved;
@@ -54,6 +61,7 @@ int32_t GetActiveObject(const CLSID *clsid, void *reserved, void **unknown)
     for (int i = MAX_ACTIVE_OBJECTS - 1; i >= 0; i--) {
         if (active_objects[i].used && memcmp(&active_objects[i].clsid, clsid, sizeof(CLSID)) == 0) {
             *unknown = active_objects[i].unknown;
+            (*(IUnknownVtbl **)*unknown)->AddRef(*unknown);
             return S_OK;
         }
     }

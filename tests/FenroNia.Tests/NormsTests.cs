@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -6,6 +7,7 @@ using CadStub;
 using FenroNia.NanoVersionUtils;
 using FenroNia.Norms;
 using FenroNia.Specifications;
+using Gektor.Common.Interfaces;
 using Gektor.Common5d;
 using Gektor.Common5d.Norms;
 using Xunit;
@@ -100,12 +102,14 @@ namespace FenroNia.Tests
         }
 
         [Fact]
-        public void CollectNorms_GivesNull_WhenThePlatformIsNotInstalled()
+        public void CollectNorms_WithoutThePlatformsParameters_WhenTheVersionIsNotInstalled()
         {
             var drawing = new Drawing("model.dwg", "not-installed");
-            drawing.Model.AddEntity(StandIn.Wall());
+            var a = drawing.Model.AddEntity(StandIn.Wall());
 
-            Assert.Null(NormsCollector.CollectNorms(drawing));
+            Assert.Null(ProductUtils.GetCadLibParamsFilePath(drawing));
+            Assert.Null(ProductUtils.GetProductAppDataDirectory(drawing, ProductUtils.BIM_STRUCTURE_PRODUCT_NAME));
+            Assert.Equal(a.Handle, Assert.Single(NormsCollector.CollectNorms(drawing).Elements).Id);
         }
 
         [Fact]
@@ -289,6 +293,20 @@ namespace FenroNia.Tests
             Assert.Equal(("Балка", "Балка", "Уровень 2", "NS-2"), (data[b.Handle].Category, data[b.Handle].TypeName, data[b.Handle].Level, data[b.Handle].ClassificatorParameter));
             Assert.Equal("Вхождение блока", data[reference.Handle].Category);
             Assert.Equal(new[] { b.Handle, plain.Handle, reference.Handle }, NormsSelector.GetEntitiesWithoutNorms(drawing));
+            // A cancel in the progress window ends the walk, block references included.
+            Assert.Throws<OperationCanceledException>(() => NormsSelector.GetAllData5d(drawing, new CancelledProgress()));
+        }
+
+        private class CancelledProgress : IProgressIndicator
+        {
+            public int MaxValue { get; set; }
+            public string CurrentProcess { get; set; }
+            public bool IsCancelled => true;
+            public void UpdateProgress() => throw new OperationCanceledException();
+            public void UpdateProgress(string currentProcess) => throw new OperationCanceledException();
+            public void UpdateCurrentValue() { }
+            public void ReportProgress(int value, object state) { }
+            public void Finish() { }
         }
 
         [Fact]

@@ -121,6 +121,10 @@ namespace FenroNia.Tests
                 $"Стена 200¦Стена 200¦3000¦{withParametric.Handle}",
                 $"¦¦2500¦{withParametric.Handle}"
             }, schedule.Rows.Select(r => r.Value));
+
+            Write(ProductUtils.GetProductMainExportProfilesDirectory(_drawing, ProductUtils.GetProductName()), "Walls", WallsProfile.Replace("Длина, мм", "Длина, см"));
+            var column = NormsCollector.CollectNorms(_drawing).Specifications.Single().Columns[2];
+            Assert.Equal(("Length", "см"), (column.Type, column.Unit));
         }
     }
 }

@@ -39,7 +39,7 @@ namespace FenroNia.Common
             switch (unitString)
             {
                 case "м":
-                case "cм":
+                case "см":
                 case LENGTH_DEFAULT_UNIT:
                     return LENGTH_TYPE;
                 case AREA_DEFAULT_UNIT:

@@ -201,10 +201,10 @@ namespace FenroNia.NanoVersionUtils
                 case var _ when (productName.Equals(BIM_STRUCTURE_PRODUCT_NAME, StringComparison.InvariantCultureIgnoreCase)):
                     return GetBimStructureInstallLocation(doc);
                 case var _ when (productName.Equals(CADLIB_ENABLER_NAME, StringComparison.InvariantCultureIgnoreCase)):
-                    // If no matching nanoCAD version is registered, this is null and Path.Combine
-                    // throws ArgumentNullException.
+                    // If no matching nanoCAD version is registered, this is null and so is the
+                    // result.
                     string nanoCadPath = GetNanoCadInstallLocation(doc);
-                    return Path.Combine(nanoCadPath, "CADLibEnabler");
+                    return nanoCadPath is null ? null : Path.Combine(nanoCadPath, "CADLibEnabler");
             }
 
             var modelStudioProductPath = GetModelStudioProductBinLocation(productName);
@@ -232,6 +232,9 @@ namespace FenroNia.NanoVersionUtils
             if (productName.Equals(BIM_STRUCTURE_PRODUCT_NAME, StringComparison.InvariantCultureIgnoreCase))
             {
                 var productLocation = GetBimStructureInstallLocation(doc);
+
+                if (string.IsNullOrEmpty(productLocation))
+                { return null; }
 
                 // GetFileName on a path ending in a separator returns an empty string, so the
                 // separator must be removed before taking the folder name.
@@ -276,13 +279,14 @@ namespace FenroNia.NanoVersionUtils
                         // explicitly here.
                         if (shName.StartsWith(NANOCAD_NAME, StringComparison.InvariantCultureIgnoreCase) && !shName.StartsWith(BIM_STRUCTURE_NAME, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            var regKey = regKeyVendor.OpenSubKey(shName);
+                            using var regKey = regKeyVendor.OpenSubKey(shName);
 
                             foreach (var shVer in regKey.GetSubKeyNames())
                             {
                                 if (string.Equals(shVer, prodVer, StringComparison.InvariantCultureIgnoreCase))
                                 {
-                                    return regKey.OpenSubKey(shVer).GetValue("InstallLocation").ToString();
+                                    using var regKeyVersion = regKey.OpenSubKey(shVer);
+                                    return regKeyVersion.GetValue("InstallLocation").ToString();
                                 }
                             }
                         }
@@ -309,13 +313,14 @@ namespace FenroNia.NanoVersionUtils
                     {
                         if (shName.StartsWith(BIM_STRUCTURE_NAME, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            var regKey = regKeyVendor.OpenSubKey(shName);
+                            using var regKey = regKeyVendor.OpenSubKey(shName);
 
                             foreach (var shVer in regKey.GetSubKeyNames())
                             {
                                 if (string.Equals(shVer, prodVer, StringComparison.InvariantCultureIgnoreCase))
                                 {
-                                    return regKey.OpenSubKey(shVer).GetValue("InstallLocation").ToString();
+                                    using var regKeyVersion = regKey.OpenSubKey(shVer);
+                                    return regKeyVersion.GetValue("InstallLocation").ToString();
                                 }
                             }
                         }
@@ -346,7 +351,7 @@ namespace FenroNia.NanoVersionUtils
                     {
                         if (string.Equals(applicationKey, version, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            var regKey = regKeyApplications.OpenSubKey(version);
+                            using var regKey = regKeyApplications.OpenSubKey(version);
                             var firstValue = regKey.GetValueNames().FirstOrDefault();
 
                             if (firstValue != null)

@@ -55,10 +55,10 @@ namespace FenroNia.Norms
                 && CommonDictionaryInterop.TryGetXRecordData(xrecord, RecType.String, out var metaData) == true
                 && metaData is string str)
             {
-                return StringToSpecInfos(str);
+                return StringToSpecInfos(str) ?? new List<SpecificationInfo>();
             }
-            // With no stored string the caller gets an empty list, but StringToSpecInfos may still
-            // return null on bad XML or a missing Specs element.
+            // With no stored string, bad XML or a missing Specs element the caller gets an empty
+            // list.
             return new List<SpecificationInfo>();
         }
 
@@ -83,17 +83,18 @@ namespace FenroNia.Norms
 
 
             // The "== true" test treats a null result from TryGetXRecordData as failure, and the
-            // type check sends non-string data to the create branch. A stored string that fails to
-            // deserialize returns null instead.
-            if (CommonDictionaryInterop.TryGetXRecordData(record, RecType.String, out var metaData) == true && metaData is string str)
+            // type check sends non-string data to the create branch, as does a stored string that
+            // fails to deserialize.
+            if (CommonDictionaryInterop.TryGetXRecordData(record, RecType.String, out var metaData) == true && metaData is string str
+                && StringToMetadata5d(str) is NormsMetaData stored)
             {
-                return StringToMetadata5d(str);
+                return stored;
             }
             else
             {
-                // Runs only when the record is absent or holds no string: a new document gets a
-                // fresh GUID as its ID, and that ID is written back so later reads return the same
-                // one.
+                // Runs only when the record is absent or holds no readable string: a new document
+                // gets a fresh GUID as its ID, and that ID is written back so later reads return the
+                // same one.
                 var data = new NormsMetaData { DocumentId = Guid.NewGuid().ToString() };
                 var str2 = Metadata5dToString(data);
                 // If the write fails, this throws rather than returning metadata whose ID would

@@ -237,7 +237,7 @@ namespace FenroNia.Norms
                 // Starts empty, so the loop can add to it even when no deleted-handles set is read
                 // below.
                 HashSet<string> handlesDeletedNorms = new HashSet<string>();
-                if (CommonDictionaryInterop.TryGetOrCreateDocumentDictionary(doc, "5dNormsDeletedCash", 
+                if (CommonDictionaryInterop.TryGetXRecord(gektorDict, "5dNormsDeletedCash", 
                     out _))
                 {
                     handlesDeletedNorms = CommonDictionaryInterop.GetHandlesFromDict(gektorDict, "5dNormsDeletedCash");

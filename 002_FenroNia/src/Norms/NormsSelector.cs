@@ -349,12 +349,13 @@ namespace FenroNia.Norms
                             });
                         }
                     }
-                    catch(Exception e)
+                    catch(Exception e) when (!(e is OperationCanceledException))
                     {
                         // A failure on one entity is logged and the loop moves on, so the result
-                        // may have fewer rows than entities. When the entity is a block reference
-                        // with no element, ent can be null here.
-                        Log.Error(e, $"Failed to retrieve Data5d for {ent.Name}");
+                        // may have fewer rows than entities; a cancel ends the whole walk. When
+                        // the entity is a block reference with no element, ent is null here and
+                        // the handle names it.
+                        Log.Error(e, $"Failed to retrieve Data5d for {ent?.Name ?? entity.Handle}");
                     }
                 }
                 return result;

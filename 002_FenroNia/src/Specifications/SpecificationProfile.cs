@@ -72,10 +72,13 @@ namespace FenroNia.Specifications
             Guid guid = new Guid("1D67BE63-FC02-4508-90BD-D8CC0DAAFCF8");
             IntPtr urs;
             // GetActiveObject returns an HRESULT, and 0 means the object was found in the running
-            // object table. Any other code yields null rather than an exception.
+            // object table. Any other code yields null rather than an exception. The returned
+            // reference is released once the runtime wrapper holds its own.
             if (GetActiveObject(ref guid, IntPtr.Zero, out urs) == 0)
             {
-                return (URSApplication)Marshal.GetObjectForIUnknown(urs);
+                var application = (URSApplication)Marshal.GetObjectForIUnknown(urs);
+                Marshal.Release(urs);
+                return application;
             }
             return null;
         }

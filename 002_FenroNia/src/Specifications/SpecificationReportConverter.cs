@@ -154,8 +154,8 @@ namespace FenroNia.Specifications
         {
             if (row.Fields == null)
                 return;
-            // Values are wrapped in quotes, but embedded quotes are not escaped.
-            var str = row.Fields.Select(f => "\"" + f.Value + "\"");
+            // Values are wrapped in quotes, and embedded quotes are doubled.
+            var str = row.Fields.Select(f => "\"" + f.Value?.Replace("\"", "\"\"") + "\"");
             if (str.Any())
                 sb.AppendLine(string.Join(CsvSeparator, str));
         }
@@ -315,10 +315,11 @@ namespace FenroNia.Specifications
                     rows.AddRange(CreateGroup5d(group, groupFields, ref groupFieldValues, ref rowIndex));
                 }
 
-            // Table-level rows are numbered after all grouped rows and carry no group values.
+            // Table-level rows are numbered after all grouped rows and carry an empty value for
+            // each group column.
             if (table.Rows?.Any() == true)
                 foreach (var row in table.Rows)
-                    rows.Add(CreateRow5d(row, new List<string>(), rowIndex++));
+                    rows.Add(CreateRow5d(row, groupFields?.Select(f => string.Empty).ToList(), rowIndex++));
 
             return rows;
         }
