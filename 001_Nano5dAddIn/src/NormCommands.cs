@@ -448,8 +448,9 @@ namespace Nano5dAddIn
                 process = new System.Diagnostics.Process();
                 process.StartInfo.FileName = Path.Combine(windir, "hh.exe");
                 // The topic id is passed to hh.exe with -mapid so the help opens on the add-in's
-                // page rather than the table of contents.
-                process.StartInfo.Arguments = "-mapid " + Topics.Hlp_Plugin_nanoCAD.ToString() + " " + chmFile;
+                // page rather than the table of contents. The file path is quoted, as it may hold
+                // spaces.
+                process.StartInfo.Arguments = "-mapid " + Topics.Hlp_Plugin_nanoCAD.ToString() + " \"" + chmFile + "\"";
                 process.Start();
             }
             finally

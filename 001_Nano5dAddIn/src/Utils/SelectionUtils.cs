@@ -54,9 +54,9 @@ namespace Nano5dAddIn.Utils
         }
 
         /// <summary>
-        /// Each line is read up to the first '#', so "2F0#wall" gives "2F0". Only text that parses
-        /// as a hexadecimal long is kept. A read error is logged, and the handles gathered so far
-        /// are returned.
+        /// Each line is read up to the first '#' and trimmed, so " 2F0 #wall" gives "2F0". Only
+        /// text that parses as a hexadecimal long is kept. A read error is logged, and the handles
+        /// gathered so far are returned.
         /// </summary>
         public static List<string> GetHandlesFromFile(string fileIdsPath)
         {
@@ -69,7 +69,7 @@ namespace Nano5dAddIn.Utils
                     string line;
                     while ((line = streamReader.ReadLine()) != null)
                     {
-                        string text = line.Split(new char[] { '#' }).First();
+                        string text = line.Split(new char[] { '#' }).First().Trim();
                         if (long.TryParse(text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _))
                         {
                             list.Add(text);

@@ -475,8 +475,8 @@ namespace Nano5dAddIn.ViewModels
             catch (Exception exp)
             {
                 Log.Error(exp, "Ошибка чтения файла классификации");
-                // Returns null on a read error, unlike the empty list for a missing file.
-                return null;
+                // A read error gives the same empty tree as a missing file.
+                return new List<ClassificationItem>();
             }
 
             return entities;

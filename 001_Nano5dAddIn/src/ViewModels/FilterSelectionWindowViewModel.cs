@@ -74,6 +74,12 @@ namespace Nano5dAddIn.ViewModels
       // Выборка текущего выделения
       _currentSelectionHandles = new List<string>();
 
+      // The lookup dictionaries that the filters narrow by are read from the drawing here; after
+      // a failed read, already shown to the user, they stay empty.
+      var data5d = Data5dCollection.CreateCollection(doc, null);
+      if (data5d != null)
+        InitializeDicts(data5d);
+
       _filtersDict = filtersDict;
       if (_filtersDict != null)
         InitializeFilterCollection(_filtersDict);

@@ -18,9 +18,9 @@ namespace Nano5dAddIn.Views
 
             // Bindings resolve against the window itself, so Costs must be set before the view
             // reads it.
-            this.DataContext = this;
-
             this.Costs = costsSummary;
+
+            this.DataContext = this;
         }
 
         public System.Collections.Generic.Dictionary<string, CostInfoCounter<string>> Costs { get; }
