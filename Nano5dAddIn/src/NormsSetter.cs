@@ -8,7 +8,7 @@ using Gektor.Common5d;
 using Gektor.Common5d.Norms;
 using Gektor.CommonUI.Progress;
 using Nano5dAddIn.Views;
-using Nano5dAddin.Windows;
+using Nano5dAddIn.Windows;
 using Serilog;
 using Application = HostMgd.ApplicationServices.Application;
 

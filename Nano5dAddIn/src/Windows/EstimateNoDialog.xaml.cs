@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace Nano5dAddin.Windows
+namespace Nano5dAddIn.Windows
 {
 	public partial class EstimateNoDialog: Window
 	{
