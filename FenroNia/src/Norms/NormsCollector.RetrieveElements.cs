@@ -7,7 +7,6 @@ using FenroNia.Specifications;
 using OdaX;
 using Serilog;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -27,8 +26,7 @@ namespace FenroNia.Norms
             {
                 AcadModelSpace modelSpace = doc.ModelSpace;
                 // The model space is passed in full, and its Count sets the progress range.
-                Document document = FenroNia.Norms.NormsCollector.RetrieveElements(doc, Enumerable.Cast<dynamic>((IEnumerable)modelSpace), modelSpace.Count, progressIndicator);
-                return document;
+                return RetrieveElements(doc, modelSpace.Cast<dynamic>(), modelSpace.Count, progressIndicator);
             }
             catch (Exception ex)
             {
@@ -52,9 +50,9 @@ namespace FenroNia.Norms
                     progressIndicator.UpdateProgress("Выгрузка документа -- " + specificationReport.DisplayName);
                 // Reports are converted against the ids in _parametricElementIds; a null result
                 // adds nothing to the list.
-                List<Specification> collection = SpecificationReportConverter.SpecificationReportToSpecifications5d(specificationReport, FenroNia.Norms.NormsCollector._parametricElementIds);
+                List<Specification> collection = SpecificationReportConverter.SpecificationReportToSpecifications5d(specificationReport, _parametricElementIds);
                 if (collection != null)
-                    res.AddRange((IEnumerable<Specification>)collection);
+                    res.AddRange(collection);
             }
             return res;
         }
@@ -63,21 +61,20 @@ namespace FenroNia.Norms
         /// Сбор информации о выделенных элементах из модели
         /// </summary>
         /// <param name="doc">Текущий документ</param>
-        /// <param name="selecteObjectHandles">Список хэндлов выделенных объектов</param>
+        /// <param name="selectedObjectHandles">Список хэндлов выделенных объектов</param>
         /// <param name="progressIndicator">Индикатор загрузки</param>
         /// <returns>Документ с собранными из модели выделенными элементами и нормативом</returns>
         private static Document RetrieveSelectedElements(
           dynamic doc,
-          List<string> selecteObjectHandles,
+          List<string> selectedObjectHandles,
           IProgressIndicator progressIndicator)
         {
             try
             {
-                IEnumerable<object> entities = FenroNia.Norms.NormsCollector.GetNormsFromAutocadModel(selecteObjectHandles, doc);
+                IEnumerable<object> entities = GetNormsFromAutocadModel(selectedObjectHandles, doc);
                 // The progress range comes from the handle count, not from how many entities the
                 // handles resolve to.
-                Document document = FenroNia.Norms.NormsCollector.RetrieveElements(doc, entities, selecteObjectHandles.Count, progressIndicator);
-                return document;
+                return RetrieveElements(doc, entities, selectedObjectHandles.Count, progressIndicator);
             }
             catch (Exception ex)
             {
@@ -94,13 +91,13 @@ namespace FenroNia.Norms
         {
             try
             {
-                Document document1 = FenroNia.Norms.NormsCollector.CreateDocument5d(doc);
+                Document document = CreateDocument5d(doc);
                 List<SpecificationInfo> exportSpecs = Metadata5dInterop.GetSpecsForExport(doc);
-                bool specsEnabled = exportSpecs.Any<SpecificationInfo>();
+                bool specsEnabled = exportSpecs.Any();
                 List<Element> normsElems = new List<Element>();
                 if (progressIndicator != null)
                 {
-                    progressIndicator.ReportProgress(0, (object)"Экспорт элементов...");
+                    progressIndicator.ReportProgress(0, "Экспорт элементов...");
                     // Each entity takes one progress step and each exported specification is
                     // budgeted ten more, e.g. 200 entities and 3 specifications give a maximum of
                     // 230.
@@ -113,26 +110,26 @@ namespace FenroNia.Norms
                     // Progress advances once per entity before conversion, so a failing entity has
                     // still counted.
                     if (progressIndicator != null)
-                        progressIndicator.UpdateProgress((string)null);
+                        progressIndicator.UpdateProgress(null);
 
                     // A single entity may yield several elements or none; a null result is
                     // skipped.
-                    dynamic element = FenroNia.Norms.NormsCollector.EntityToElements5d(entity);
+                    dynamic element = EntityToElements5d(entity);
                     if (element != null)
                         normsElems.AddRange(element);
                 }
                 // Levels are assigned only when at least one was collected, so an empty level set
                 // leaves the document's Levels as the Document type initialises it rather than an
                 // empty list.
-                if (Enumerable.Any<KeyValuePair<string, Level>>((IEnumerable<KeyValuePair<string, Level>>)FenroNia.Norms.NormsCollector._levels))
-                    document1.Levels = Enumerable.ToList<Level>((IEnumerable<Level>)FenroNia.Norms.NormsCollector._levels.Values);
-                document1.Elements = normsElems;
+                if (_levels.Any())
+                    document.Levels = _levels.Values.ToList();
+                document.Elements = normsElems;
                 // Specifications are built only after all entities are converted, because each
                 // report is matched against _parametricElementIds, which entity conversion is
                 // expected to fill.
                 if (specsEnabled)
-                    document1.Specifications = FenroNia.Norms.NormsCollector.CreateSpecifications(exportSpecs, progressIndicator);
-                return document1;
+                    document.Specifications = CreateSpecifications(exportSpecs, progressIndicator);
+                return document;
             }
             catch (Exception ex)
             {
@@ -150,22 +147,22 @@ namespace FenroNia.Norms
         {
             NormsMetaData documentMetadata = Metadata5dInterop.GetOrCreateDocumentMetadata(doc);
             string creatingApplication = "nanoCAD " + ProductUtils.GetProductName();
-            Document document1 = new Document();
-            document1.Status = DocumentStatus.Normal;
+            Document document = new Document();
+            document.Status = DocumentStatus.Normal;
             // The timestamp uses dots as time separators and the local clock, e.g. 05.03.2024
             // 14.07.09.
-            document1.DateTime = DateTime.Now.ToString("dd.MM.yyyy HH.mm.ss");
-            document1.CreatingApplication = creatingApplication;
-            document1.FileName = (string)doc.FullName;
-            document1.Id = documentMetadata.DocumentId;
+            document.DateTime = DateTime.Now.ToString("dd.MM.yyyy HH.mm.ss");
+            document.CreatingApplication = creatingApplication;
+            document.FileName = doc.FullName;
+            document.Id = documentMetadata.DocumentId;
             // Empty metadata strings become null so the document never carries an empty norm base,
             // base date or price date.
-            document1.NormBase = string.IsNullOrEmpty(documentMetadata.NormBase) ? null : documentMetadata.NormBase;
-            document1.BaseDate = string.IsNullOrEmpty(documentMetadata.BaseDate) ? null : documentMetadata.BaseDate;
-            document1.PriceDate = string.IsNullOrEmpty(documentMetadata.PriceDate) ? null : documentMetadata.PriceDate;
-            document1.Sections = documentMetadata.Sections;
+            document.NormBase = string.IsNullOrEmpty(documentMetadata.NormBase) ? null : documentMetadata.NormBase;
+            document.BaseDate = string.IsNullOrEmpty(documentMetadata.BaseDate) ? null : documentMetadata.BaseDate;
+            document.PriceDate = string.IsNullOrEmpty(documentMetadata.PriceDate) ? null : documentMetadata.PriceDate;
+            document.Sections = documentMetadata.Sections;
 
-            return document1;
+            return document;
         }
     }
 }

@@ -12,9 +12,9 @@ namespace FenroNia.Norms;
 
 public partial class NormsCollector
 {
-    public static IEnumerable<object> GetNormsFromAutocadModel(List<string> selecteObjectHandles, dynamic doc)
+    public static IEnumerable<object> GetNormsFromAutocadModel(List<string> selectedObjectHandles, dynamic doc)
     {
-        foreach (var objHandle in selecteObjectHandles)
+        foreach (var objHandle in selectedObjectHandles)
             if (CommonCadInterop.TryGetObjectByHandle(doc, objHandle, out object dynObject))
                 yield return dynObject;
     }

@@ -20,7 +20,7 @@ public partial class NormsCollector
     public static bool SetUpdatedElements(dynamic doc, IEnumerable<string> handles)
     {
         var isUpdated = false;
-        if (!(bool)CommonDictionaryInterop.TryGetOrCreateDocumentDictionary(doc, "5D Смета — Сметные нормы",
+        if (!CommonDictionaryInterop.TryGetOrCreateDocumentDictionary(doc, "5D Смета — Сметные нормы",
                 out AcadDictionary normsDict)) throw new Exception("Не удалось создать словарь норм");
 
         try

@@ -526,7 +526,7 @@ namespace FenroNia.Norms
         {
             bool? success = null;
             string recordName;
-            if (CommonDictionaryInterop.TryGetOrCreateObjectDictionary(blkRef as AcadObject, out AcadDictionary dict))
+            if (CommonDictionaryInterop.TryGetOrCreateObjectDictionary(blkRef, out AcadDictionary dict))
             {
                 // производим запись в СAD-словарь параметров материала и сметы
                 // формируем имя имя словарной записи в cad словаре объекта
@@ -658,7 +658,7 @@ namespace FenroNia.Norms
         /// </summary>
         private static void RemoveNormsFromBlockRef(AcadBlockReference blkRef, string[] splitId)
         {
-            if (CommonDictionaryInterop.TryGetObjectDictionary(blkRef as AcadObject, out AcadDictionary dict))
+            if (CommonDictionaryInterop.TryGetObjectDictionary(blkRef, out AcadDictionary dict))
             {
                 string recordName = CommonDictionaryInterop.GetNormsRecordName(splitId);
                 CommonDictionaryInterop.TryDeleteXRecord(dict, recordName);

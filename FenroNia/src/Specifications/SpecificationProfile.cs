@@ -9,6 +9,7 @@ using System.IO;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Gektor.Common.Utils;
+using FenroNia.NanoVersionUtils;
 using Serilog;
 
 namespace FenroNia.Specifications
@@ -90,8 +91,8 @@ namespace FenroNia.Specifications
         public static List<SpecificationInfo> GetAllSpecificationProfiles(object doc)
         {
             var specProfiles = new List<SpecificationInfo>();
-            string productName = FenroNia.NanoVersionUtils.ProductUtils.GetProductName();
-            string mainSpecDir = FenroNia.NanoVersionUtils.ProductUtils.GetProductMainSpecificationsDirectory(doc, productName);
+            string productName = ProductUtils.GetProductName();
+            string mainSpecDir = ProductUtils.GetProductMainSpecificationsDirectory(doc, productName);
             if (!string.IsNullOrEmpty(mainSpecDir))
             {
                 string[] specFiles = Directory.GetFiles(mainSpecDir, "*.xml");
@@ -106,7 +107,7 @@ namespace FenroNia.Specifications
                 // The user directory is only scanned when the main specifications directory is
                 // known. If the main directory is empty, the result is an empty list even when
                 // user profiles exist.
-                string userSpecDir = FenroNia.NanoVersionUtils.ProductUtils.GetProductUserSpecificationsDirectory(doc, productName);
+                string userSpecDir = ProductUtils.GetProductUserSpecificationsDirectory(doc, productName);
                 if (Directory.Exists(userSpecDir))
                 {
                     string[] userSpecFiles = Directory.GetFiles(userSpecDir, "*.xml");
@@ -234,7 +235,7 @@ namespace FenroNia.Specifications
             try
             {
                 // Получить описание профиля экспорта
-                var profileJsonReport = GetReportProfile(specInfo.ExportProfilePath);
+                var reportProfile = GetReportProfile(specInfo.ExportProfilePath);
 
                 var profileXml = new XmlDocument();
                 profileXml.Load(specInfo.ExportProfilePath);
@@ -247,7 +248,7 @@ namespace FenroNia.Specifications
                 // If CreateSpecificationReport returned null, this dereference throws. The catch
                 // below logs it and the method returns null.
                 report.DisplayName = specInfo.DisplayName;
-                report.ProfileInfo = profileJsonReport;
+                report.ProfileInfo = reportProfile;
                 return report;
             }
             catch (Exception ex)
@@ -274,8 +275,7 @@ namespace FenroNia.Specifications
                 XmlSerializer serializer = new XmlSerializer(typeof(SpecificationReport));
                 using (TextReader reader = new StringReader(xmlResult))
                 {
-                    SpecificationReport specificationReport = serializer.Deserialize(reader) as SpecificationReport;
-                    return specificationReport;
+                    return serializer.Deserialize(reader) as SpecificationReport;
                 }
             }
             catch (Exception ex)
@@ -293,8 +293,7 @@ namespace FenroNia.Specifications
                 XmlSerializer serializer = new XmlSerializer(typeof(SpecificationReportProfile));
                 using (FileStream fileStream = new FileStream(profilePath, FileMode.Open, FileAccess.Read))
                 {
-                    object result = serializer.Deserialize(fileStream);
-                    return result as SpecificationReportProfile;
+                    return serializer.Deserialize(fileStream) as SpecificationReportProfile;
                 }
             }
             catch (Exception ex)
@@ -339,9 +338,9 @@ namespace FenroNia.Specifications
                     var datasetNodes = datasetProfileNode.SelectNodes("Dataset");
                     // Every Dataset under DatasetProfile is tuned, not only the first. A Dataset
                     // without a Table child is skipped.
-                    foreach (var datasetNode in datasetNodes)
+                    foreach (XmlNode datasetNode in datasetNodes)
                     {
-                        var node = ((XmlNode)datasetNode).SelectSingleNode("Table");
+                        var node = datasetNode.SelectSingleNode("Table");
                         if (node != null)
                         {
                             //Enable ability to export not aggregated objects (aggregated)
@@ -426,10 +425,10 @@ namespace FenroNia.Specifications
             {
                 // The user export profiles directory is checked first, so a user export profile
                 // overrides the built-in one with the same name.
-                var profilePath = Path.Combine(FenroNia.NanoVersionUtils.ProductUtils.GetProductUserExportProfilesDirectory(doc, productName), profileName + ".xml");
+                var profilePath = Path.Combine(ProductUtils.GetProductUserExportProfilesDirectory(doc, productName), profileName + ".xml");
                 if (!File.Exists(profilePath))
                 {
-                    profilePath = Path.Combine(FenroNia.NanoVersionUtils.ProductUtils.GetProductMainExportProfilesDirectory(doc, productName), profileName + ".xml");
+                    profilePath = Path.Combine(ProductUtils.GetProductMainExportProfilesDirectory(doc, productName), profileName + ".xml");
                 }
                 // An empty string, not null, signals "not found" when no exception occurred.
                 return File.Exists(profilePath) ? profilePath : string.Empty;
