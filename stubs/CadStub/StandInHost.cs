@@ -9,7 +9,7 @@ namespace CadStub
 {
     public static class StandInHost
     {
-        private static string VendorKey => $@"SOFTWARE\{ProductUtils.BIM_STURCTURE_VENDOR_NAME}";
+        private static string VendorKey => $@"SOFTWARE\{ProductUtils.BIM_STRUCTURE_VENDOR_NAME}";
 
         private static string ProductKey(string version) => $@"{ProductUtils.BIM_STRUCTURE_NAME}\{version}";
 

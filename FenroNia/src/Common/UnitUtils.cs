@@ -24,8 +24,8 @@ namespace FenroNia.Common
             if (displayName is null) return string.Empty; 
             // Returns the text after the last comma, trimmed, e.g. "Длина, мм" gives "мм" and "a,
             // b, м2" gives "м2". Null or comma-free names give an empty string.
-            var tas = displayName.Split(',');
-            if (tas.Length > 1) return tas.Last().Trim();
+            var parts = displayName.Split(',');
+            if (parts.Length > 1) return parts.Last().Trim();
             return string.Empty;
         }
 

@@ -40,7 +40,7 @@ namespace FenroNia.NanoVersionUtils
             }
         }
 
-        public static string BIM_STURCTURE_VENDOR_NAME
+        public static string BIM_STRUCTURE_VENDOR_NAME
         {
             get
             {
@@ -242,7 +242,7 @@ namespace FenroNia.NanoVersionUtils
 
                 var productFolder = Path.GetFileName(productLocation);
 
-                return Path.Combine(appdataPath, BIM_STURCTURE_VENDOR_NAME, productFolder, productName);
+                return Path.Combine(appdataPath, BIM_STRUCTURE_VENDOR_NAME, productFolder, productName);
             }
             else
             {
@@ -269,7 +269,7 @@ namespace FenroNia.NanoVersionUtils
         {
             string prodVer = Utility.GetVersion(doc);
 
-            using (var regKeyVendor = Registry.LocalMachine.OpenSubKey($"SOFTWARE\\{BIM_STURCTURE_VENDOR_NAME}"))
+            using (var regKeyVendor = Registry.LocalMachine.OpenSubKey($"SOFTWARE\\{BIM_STRUCTURE_VENDOR_NAME}"))
             {
                 if (regKeyVendor != null)
                 {
@@ -305,7 +305,7 @@ namespace FenroNia.NanoVersionUtils
         {
             string prodVer = Utility.GetVersion(doc);
 
-            using (var regKeyVendor = Registry.LocalMachine.OpenSubKey($"SOFTWARE\\{BIM_STURCTURE_VENDOR_NAME}"))
+            using (var regKeyVendor = Registry.LocalMachine.OpenSubKey($"SOFTWARE\\{BIM_STRUCTURE_VENDOR_NAME}"))
             {
                 if (regKeyVendor != null)
                 {
@@ -347,11 +347,11 @@ namespace FenroNia.NanoVersionUtils
                 {
                     string applicationKey = "NANO" + productName.ToUpperInvariant();
 
-                    foreach (var version in regKeyApplications.GetSubKeyNames())
+                    foreach (var keyName in regKeyApplications.GetSubKeyNames())
                     {
-                        if (string.Equals(applicationKey, version, StringComparison.InvariantCultureIgnoreCase))
+                        if (string.Equals(applicationKey, keyName, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            using var regKey = regKeyApplications.OpenSubKey(version);
+                            using var regKey = regKeyApplications.OpenSubKey(keyName);
                             var firstValue = regKey.GetValueNames().FirstOrDefault();
 
                             if (firstValue != null)

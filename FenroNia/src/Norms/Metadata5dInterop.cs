@@ -96,10 +96,10 @@ namespace FenroNia.Norms
                 // gets a fresh GUID as its ID, and that ID is written back so later reads return the
                 // same one.
                 var data = new NormsMetaData { DocumentId = Guid.NewGuid().ToString() };
-                var str2 = Metadata5dToString(data);
+                var metadataString = Metadata5dToString(data);
                 // If the write fails, this throws rather than returning metadata whose ID would
                 // change on the next call.
-                if (CommonDictionaryInterop.SetXRecordData(record, RecType.String, str2) != true)
+                if (CommonDictionaryInterop.SetXRecordData(record, RecType.String, metadataString) != true)
                     throw new Exception("Не удалось создать запись 5D метаданных документа");
 
                 return data;

@@ -25,7 +25,7 @@ public partial class NormsCollector
         var normNewCash = CommonDictionaryInterop.GetHandlesFromDict(normsDict, "5dNormsNewlyAddedCash");
         // The starting count shows whether any handle was added. If it is unchanged at the end,
         // nothing is written and false is returned.
-        var hashCode = normNewCash.Count;
+        var startCount = normNewCash.Count;
 
         var normCash = new List<string>();
         try
@@ -70,7 +70,7 @@ public partial class NormsCollector
                 normNewCash.Add(handle);
             }
 
-            if (normNewCash.Count == hashCode) return dirty;
+            if (normNewCash.Count == startCount) return dirty;
             if (normCash.Any())
             {
                 var normCashHand = CommonDictionaryInterop.GetHandlesFromDict(normsDict, "5dNormsCash");

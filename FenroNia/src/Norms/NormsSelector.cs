@@ -22,24 +22,24 @@ namespace FenroNia.Norms
         {
             var hndlSelection = inHandles?.ToHashSet();
 
-            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var ZeroDictionary))
+            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var normsDict))
             {
-                var StoredHandles = CommonDictionaryInterop.GetHandlesFromDict(ZeroDictionary, "5dNormsCash");
+                var storedHandles = CommonDictionaryInterop.GetHandlesFromDict(normsDict, "5dNormsCash");
 
-                foreach (var hndl in StoredHandles)
+                foreach (var hndl in storedHandles)
                 {
                     // A null selection means no filter. Only a supplied set that lacks the handle
                     // skips it.
                     if (hndlSelection?.Contains(hndl) == false)
                     { continue; }
 
-                    if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var dDbObj))
+                    if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var dbObject))
                     {
-                        List<Element> Elements = GetAllNormsElementsFromEntityDictionary(dDbObj);
+                        List<Element> elements = GetAllNormsElementsFromEntityDictionary(dbObject);
                         // With includeIgnored, any stored norm is enough to count. Without it, at
                         // least one norm must not be ignored. An object whose dictionary yields no
                         // norms is never returned.
-                        if (Elements.Any(e => includeIgnored || !e.IsIgnored))
+                        if (elements.Any(e => includeIgnored || !e.IsIgnored))
                         {
                             yield return hndl;
                         }
@@ -51,18 +51,18 @@ namespace FenroNia.Norms
         public static IEnumerable<string> GetEstimateNos(object doc, IEnumerable<string> inHandles = null)
         {
             var hndlSelection = inHandles?.ToHashSet();
-            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var ZeroDictionary))
+            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var normsDict))
             {
-                var StoredHandles = CommonDictionaryInterop.GetHandlesFromDict(ZeroDictionary, "5dNormsCash");
+                var storedHandles = CommonDictionaryInterop.GetHandlesFromDict(normsDict, "5dNormsCash");
 
-                foreach (var hndl in StoredHandles)
+                foreach (var hndl in storedHandles)
                 {
                     if (hndlSelection?.Contains(hndl) == false)
                     { continue; }
 
-                    if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var dDbObj))
+                    if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var dbObject))
                     {
-                        List<Element> normsElements = GetAllNormsElementsFromEntityDictionary(dDbObj);
+                        List<Element> normsElements = GetAllNormsElementsFromEntityDictionary(dbObject);
                         foreach (var element in normsElements)
                         {
                             if (element.HasEstimateNo)
@@ -79,9 +79,9 @@ namespace FenroNia.Norms
         {
             // Unlike the other queries, this one creates the norms dictionary if it is missing. On
             // a fresh document every model-space entity is therefore reported as having no norms.
-            if (CommonDictionaryInterop.TryGetOrCreateDocumentDictionary(doc, "5D Смета — Сметные нормы", out var ZeroDictionary))
+            if (CommonDictionaryInterop.TryGetOrCreateDocumentDictionary(doc, "5D Смета — Сметные нормы", out var normsDict))
             {
-                var handles = CommonDictionaryInterop.GetHandlesFromDict(ZeroDictionary, "5dNormsCash");
+                var handles = CommonDictionaryInterop.GetHandlesFromDict(normsDict, "5dNormsCash");
                 var model = ((AcadDatabase)doc).ModelSpace;
 
                 foreach (AcadEntity entity in model)
@@ -95,15 +95,15 @@ namespace FenroNia.Norms
 
         public static IEnumerable<string> GetExcludedElements(object doc)
         {
-            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var ZeroDictionary))
+            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var normsDict))
             {
-                var StoredHandles = CommonDictionaryInterop.GetHandlesFromDict(ZeroDictionary, "5dNormsCash");
+                var storedHandles = CommonDictionaryInterop.GetHandlesFromDict(normsDict, "5dNormsCash");
 
-                foreach (var hndl in StoredHandles)
+                foreach (var hndl in storedHandles)
                 {
-                    if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var dDbObj))
+                    if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var dbObject))
                     {
-                        List<Element> elements = GetAllNormsElementsFromEntityDictionary(dDbObj);
+                        List<Element> elements = GetAllNormsElementsFromEntityDictionary(dbObject);
                         // All() is true on an empty list, so a stored handle whose object has no
                         // readable norm records is also reported as excluded.
                         if (elements.All(e => e.IsIgnored))
@@ -118,15 +118,15 @@ namespace FenroNia.Norms
 
         public static IEnumerable<string> GetChangedElements(object doc)
         {
-            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var ZeroDictionary))
+            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var normsDict))
             {
-                var StoredHandles = CommonDictionaryInterop.GetHandlesFromDict(ZeroDictionary, "5dNormsCash");
+                var storedHandles = CommonDictionaryInterop.GetHandlesFromDict(normsDict, "5dNormsCash");
 
-                foreach (var hndl in StoredHandles)
+                foreach (var hndl in storedHandles)
                 {
-                    if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var dDbObj))
+                    if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var dbObject))
                     {
-                        List<Element> elements = GetAllNormsElementsFromEntityDictionary(dDbObj);
+                        List<Element> elements = GetAllNormsElementsFromEntityDictionary(dbObject);
 
                         // Every norm on the object must be updated. All() on an empty list also
                         // makes objects with no readable norms count as changed.
@@ -139,15 +139,15 @@ namespace FenroNia.Norms
 
         public static IEnumerable<Element> GetChangedNormsElements(object doc)
         {
-            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var ZeroDictionary))
+            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var normsDict))
             {
-                var StoredHandles = CommonDictionaryInterop.GetHandlesFromDict(ZeroDictionary, "5dNormsCash");
+                var storedHandles = CommonDictionaryInterop.GetHandlesFromDict(normsDict, "5dNormsCash");
 
-                foreach (var hndl in StoredHandles)
+                foreach (var hndl in storedHandles)
                 {
-                    if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var dDbObj))
+                    if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var dbObject))
                     {
-                        List<Element> elements = GetAllNormsElementsFromEntityDictionary(dDbObj);
+                        List<Element> elements = GetAllNormsElementsFromEntityDictionary(dbObject);
                         foreach (var element in elements)
                         {
                             if (element.IsUpdated)
@@ -160,15 +160,15 @@ namespace FenroNia.Norms
 
         public static IEnumerable<string> GetNewlyAddedElements(object doc)
         {
-            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var ZeroDictionary))
+            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var normsDict))
             {
-                var addedStored = CommonDictionaryInterop.GetHandlesFromDict(ZeroDictionary, "5dNormsNewlyAddedCash");
+                var addedStored = CommonDictionaryInterop.GetHandlesFromDict(normsDict, "5dNormsNewlyAddedCash");
 
                 foreach (var hndl in addedStored)
                 {
                     // Handles whose objects no longer resolve in the document are dropped without
                     // a message.
-                    if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var dDbObj))
+                    if (CommonCadInterop.TryGetObjectByHandle(doc, hndl, out var dbObject))
                     {
                         yield return hndl;
                     }
@@ -178,9 +178,9 @@ namespace FenroNia.Norms
 
         public static IEnumerable<Element> GetNewlyAddedNormsElements(object doc)
         {
-            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var ZeroDictionary))
+            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var normsDict))
             {
-                var addedStored = CommonDictionaryInterop.GetHandlesFromDict(ZeroDictionary, "5dNormsNewlyAddedCash");
+                var addedStored = CommonDictionaryInterop.GetHandlesFromDict(normsDict, "5dNormsNewlyAddedCash");
 
                 foreach (var hndl in addedStored)
                 {
@@ -199,9 +199,9 @@ namespace FenroNia.Norms
 
         public static IEnumerable<Element> GetDeletedNormsElements(object doc)
         {
-            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var ZeroDictionary))
+            if (CommonDictionaryInterop.TryGetDocumentDictionary(doc, "5D Смета — Сметные нормы", out var normsDict))
             {
-                var deletedStored = CommonDictionaryInterop.GetHandlesFromDict(ZeroDictionary, "5dNormsDeletedCash");
+                var deletedStored = CommonDictionaryInterop.GetHandlesFromDict(normsDict, "5dNormsDeletedCash");
 
                 foreach (var hndl in deletedStored)
                 {
@@ -398,11 +398,11 @@ namespace FenroNia.Norms
             List<Element> elements = new List<Element>();
             if (CommonDictionaryInterop.TryGetObjectDictionary(ent, out var dict))
             {
-                var _count = dict.Count;
+                var count = dict.Count;
                 // The dictionary is walked by index, and every xrecord whose name contains
                 // "Gektor_Norms5d" is taken. Records that fail to deserialize are left out, so the
                 // list may be shorter than the number of matching records.
-                for (int i = 0; i < _count; i++)
+                for (int i = 0; i < count; i++)
                 {
                     if (CommonDictionaryInterop.TryGetXRecord(dict, i, out var xrec)
                         && xrec.Name.Contains("Gektor_Norms5d")

@@ -163,10 +163,10 @@ namespace FenroNia.Specifications
         private static Gektor.Common5d.Norms.Specifications.Row CreateRow5d(
             Row row, List<string> groupFieldValues, int rowIndex)
         {
-            var primaryHandles = new List<string>();
+            var rowValues = new List<string>();
 
             if (groupFieldValues != null && groupFieldValues.Any())
-                primaryHandles.AddRange(groupFieldValues);
+                rowValues.AddRange(groupFieldValues);
 
             var guid = PrimaryToGuid(row.Primary);
             // For parametric elements the element suffix after '#' is dropped, so the row links to
@@ -177,13 +177,13 @@ namespace FenroNia.Specifications
 
             // Fields are taken from this row, not from the first row, so a row with a different
             // field count misaligns with the columns.
-            primaryHandles.AddRange(row.Fields.Select(f => f.Value));
-            primaryHandles.Add(guid);
+            rowValues.AddRange(row.Fields.Select(f => f.Value));
+            rowValues.Add(guid);
 
             return new Gektor.Common5d.Norms.Specifications.Row()
             {
                 Number = rowIndex.ToString(),
-                Value = string.Join(Separator5d, primaryHandles)
+                Value = string.Join(Separator5d, rowValues)
             };
         }
 
@@ -196,11 +196,11 @@ namespace FenroNia.Specifications
         {
             if (primary == null)
                 return string.Empty;
-            var enumerable = primary.Select(k =>
+            var keys = primary.Select(k =>
                 k.ObjectHandle + (int.TryParse(k.ElementId, out var ei) && ei > 0
                     ? string.Format("{0}{1}", GuidSeparator, k.ElementId)
                     : string.Empty));
-            return string.Join(",", enumerable);
+            return string.Join(",", keys);
         }
 
         private static int GetColumnCount(Table table)

@@ -35,7 +35,7 @@ namespace Gektor.Common.Utils
         /// <summary>
         /// True when the norm assignment module, the estimating program, is not installed.
         /// </summary>
-        public static bool IsAutonomusMode()
+        public static bool IsAutonomousMode()
         {
             var path = GetServerPathFromRegistry();
             return string.IsNullOrEmpty(path) || !File.Exists(path);
