@@ -280,7 +280,7 @@ namespace Nano5dAddIn
 					FenroNia.Costs.CostsImporter.GetAllCosts(cadDoc))
 					.SelectMany(c => c.Costs);
 
-				return RetriveCostsInfo(costs, progressIndicator);
+				return RetrieveCostsInfo(costs, progressIndicator);
 			}
 			catch (OperationCanceledException)
 			{
@@ -301,7 +301,7 @@ namespace Nano5dAddIn
 		/// costs is enumerated several times (two filters and Count), so the source query runs more
 		/// than once.
 		/// </summary>
-		private Dictionary<string, CostInfoCounter<string>> RetriveCostsInfo(IEnumerable<Cost> costs, IProgressIndicator progress)
+		private Dictionary<string, CostInfoCounter<string>> RetrieveCostsInfo(IEnumerable<Cost> costs, IProgressIndicator progress)
 		{
 
 			var numericCosts = costs.Where(c => c.Type == CostType.Number);

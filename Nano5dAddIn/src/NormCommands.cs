@@ -61,7 +61,7 @@ namespace Nano5dAddIn
 
             // In autonomous mode the assignment module is not installed, so the command stops
             // after the warning before any selection is taken.
-            if (RegistryTools.IsAutonomusMode())
+            if (RegistryTools.IsAutonomousMode())
             {
                 MessageBox.Show($"Модуль назначения сметных норм не установлен. Команда недоступна!", 
                     Constants.ProductName,
@@ -147,7 +147,7 @@ namespace Nano5dAddIn
         {
             // A non-empty current pick set is always used as it is; the selection window appears
             // only when nothing is selected.
-            var selHandles = Nano5dAddIn.Utils.SelectionUtils.GetCurrentSelectionHandles();
+            var selHandles = SelectionUtils.GetCurrentSelectionHandles();
 
             // Если нет элементов в выделении, то открываем окно со всеми нормами и выделяем их
             if (!selHandles.Any())
@@ -214,7 +214,7 @@ namespace Nano5dAddIn
 
             // An empty selection widens the command to the whole model, and the question text
             // changes to say so.
-            var entitiesToDelete = Utils.SelectionUtils.GetCurrentSelectionHandles();
+            var entitiesToDelete = SelectionUtils.GetCurrentSelectionHandles();
             var hasSelection = entitiesToDelete.Any();
             var question = hasSelection
                 ? "Удалить сметные нормы для выбранных элементов?"
@@ -283,7 +283,7 @@ namespace Nano5dAddIn
             try
             {
                 var doc = Application.DocumentManager.MdiActiveDocument;
-                var handles = Nano5dAddIn.Utils.SelectionUtils.GetCurrentSelectionHandles();
+                var handles = SelectionUtils.GetCurrentSelectionHandles();
                 // Unlike the other selection-based commands, exclusion never falls back to the
                 // whole model; an empty selection just stops.
                 if (handles.Count == 0)
@@ -527,10 +527,10 @@ namespace Nano5dAddIn
 
             try
             {
-                var addedHandles = NormsSelector.GetChangedElements(Application.DocumentManager.MdiActiveDocument.AcadDocument);
-                if (addedHandles.Any())
+                var changedHandles = NormsSelector.GetChangedElements(Application.DocumentManager.MdiActiveDocument.AcadDocument);
+                if (changedHandles.Any())
                 {
-                    SelectionUtils.SelectEntitiesByHandles(addedHandles);
+                    SelectionUtils.SelectEntitiesByHandles(changedHandles);
                 }
                 else
                 {
@@ -819,14 +819,14 @@ namespace Nano5dAddIn
         /// Окно с предупреждениями. Можно выделить элементы, не назначить.
         /// </summary>
         [Teigha.Runtime.CommandMethod("5D_SHOW_WARNINGS", Teigha.Runtime.CommandFlags.UsePickSet | Teigha.Runtime.CommandFlags.Redraw)]
-        public void NormsWaringsCommand()
+        public void NormsWarningsCommand()
         {
             if (App.IsRunProcModuleSetNorms() || !CheckValidProduct())
             {
                 return;
             }
 
-            if (RegistryTools.IsAutonomusMode())
+            if (RegistryTools.IsAutonomousMode())
             {
                 MessageBox.Show($"Модуль назначения сметных норм не установлен. Команда недоступна!",
                     Constants.ProductName,

@@ -17,7 +17,7 @@ namespace Nano5dInstaller
         public static void WriteNanoIni(string appIniFile, string addinFilePath)
         {
             // Used both to create a new file and to append the section when the header is absent.
-            var azdkLines = new[] { AppIniHeader, addinFilePath };
+            var sectionLines = new[] { AppIniHeader, addinFilePath };
             if (File.Exists(appIniFile))
             {
                 var iniLines = File.ReadAllLines(appIniFile, Encoding.GetEncoding(1251)).ToList();
@@ -32,14 +32,14 @@ namespace Nano5dInstaller
                 }
                 else
                 {
-                    iniLines.AddRange(azdkLines);
+                    iniLines.AddRange(sectionLines);
                 }
 
                 File.WriteAllLines(appIniFile, iniLines, Encoding.GetEncoding(1251));
             }
             else
             {
-                File.WriteAllLines(appIniFile, azdkLines, Encoding.GetEncoding(1251));
+                File.WriteAllLines(appIniFile, sectionLines, Encoding.GetEncoding(1251));
             }
         }
 

@@ -167,11 +167,11 @@ namespace Nano5dInstaller
         {
             // Needs write access to HKLM, so the call throws without elevated rights; the OK
             // handler shows that error.
-            using (RegistryKey hklm = Registry.LocalMachine.OpenSubKey(regPath, true))
+            using (RegistryKey versionKey = Registry.LocalMachine.OpenSubKey(regPath, true))
             {
-                if (hklm != null)
+                if (versionKey != null)
                 {
-                    using (RegistryKey smetaKey = hklm.CreateSubKey(@"Applications\5D Смета"))
+                    using (RegistryKey smetaKey = versionKey.CreateSubKey(@"Applications\5D Смета"))
                     {
                         if (smetaKey != null)
                         {

@@ -214,7 +214,7 @@ namespace Nano5dAddIn.ViewModels
 
             // Keys must be read before Classificator is set, since its setter builds the tree and
             // looks at these keys.
-            _revitElementClassificationKeys = this.GetClasstificatorValuesFromElements(selectedElementHandles);
+            _revitElementClassificationKeys = this.GetClassificatorValuesFromElements(selectedElementHandles);
 
             this.Classificator = classificatorPath;
 
@@ -347,7 +347,7 @@ namespace Nano5dAddIn.ViewModels
 
         protected override bool CanApply(object o) => this.CanApplySelectedItem;
 
-        private List<string> GetClasstificatorValuesFromElements(List<string> elementHandles)
+        private List<string> GetClassificatorValuesFromElements(List<string> elementHandles)
         {
             var classificatorElementsFull = new List<string>();
             if (elementHandles == null || elementHandles.Count == 0)
@@ -489,27 +489,27 @@ namespace Nano5dAddIn.ViewModels
         /// </summary>
         private static ClassificationItem CreateClassificationItem(string classificationString)
         {
-            string[] ss = classificationString.Split('\t');
-            if (ss.Length < 3)
+            string[] fields = classificationString.Split('\t');
+            if (fields.Length < 3)
             {
                 return null;
             }
 
-            if (!uint.TryParse(ss[2], out var level))
+            if (!uint.TryParse(fields[2], out var level))
             {
                 return null;
             }
 
             var result = new ClassificationItem()
             {
-                Id = ss[0].Trim('"'),
-                Name = ss[1].Trim('"'),
+                Id = fields[0].Trim('"'),
+                Name = fields[1].Trim('"'),
                 Level = level,
             };
 
             // A missing or non-numeric category leaves CategoryId 0, which makes the item not
             // applicable.
-            if (ss.Length > 3 && int.TryParse(ss[3], out var categoryId))
+            if (fields.Length > 3 && int.TryParse(fields[3], out var categoryId))
             {
                 result.CategoryId = categoryId;
             }

@@ -31,12 +31,12 @@ namespace Nano5dAddIn.ViewModels
             {
                 // True picks the singular wording; with more than one name the header also shows
                 // the count.
-                var ending = uncheckedSchedNames.Count == 1;
-                var messageHeader = $"Была отменена выгрузка {(ending ? "спецификации " : $"спецификаций ({uncheckedSchedNames.Count}):")}";
+                var isSingle = uncheckedSchedNames.Count == 1;
+                var messageHeader = $"Была отменена выгрузка {(isSingle ? "спецификации " : $"спецификаций ({uncheckedSchedNames.Count}):")}";
                 var message = string.Join("\n", uncheckedSchedNames);
-                var messageFooter = $"Если с {(ending ? "её" : "их")} использованием были назначены сметные нормы, " +
+                var messageFooter = $"Если с {(isSingle ? "её" : "их")} использованием были назначены сметные нормы, " +
                                     $"то они могут быть некорректны.\nПродолжить?";
-                var result = new WarningDialog
+                var dialog = new WarningDialog
                 {
                     MessageHeader = messageHeader,
                     Message = message,
@@ -45,7 +45,7 @@ namespace Nano5dAddIn.ViewModels
                 };
                 // Closing or cancelling the warning returns without applying, so the dialog stays
                 // open.
-                if (result.ShowDialog() != true)
+                if (dialog.ShowDialog() != true)
                     return;
             }
             base.Apply();

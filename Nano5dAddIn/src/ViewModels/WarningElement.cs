@@ -44,10 +44,10 @@ namespace Nano5dAddIn.ViewModels
             if (string.IsNullOrWhiteSpace(id))
                 return (id, id);
 
-            var mas = id.Split('#');
-            var handle = mas.First();
-            var subId = mas.Length > 1
-                ? mas.Last()
+            var parts = id.Split('#');
+            var handle = parts.First();
+            var subId = parts.Length > 1
+                ? parts.Last()
                 : string.Empty;
             return (handle, subId);
         }
